@@ -1,0 +1,17 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    /// <summary>
+    /// Prompts for a certificate password; the function produces signed data once unlocked.
+    /// </summary>
+    public class EnterPasswordCertificateAction : UserAction
+    {
+        public RemedyProperties? RemedyProperties { get; }
+        
+        public Func<SignedData>? CreateSignedDataFunction { get; }
+        
+        public override string Type => "enterPasswordCertificate";
+    }
+}
