@@ -37,10 +37,10 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
             throw new FormatException();
         }
 
-        var buffer2 = new byte[24];
-        // Keeps the first 23 bytes and the final 'Z' and drops the seven fraction digits, giving
+        var buffer2 = new byte[20];
+        // Keeps the first 19 bytes and the final 'Z' and drops the seven fraction digits, giving
         // 2024-01-02T03:04:05Z.
-        Buffer.BlockCopy(buffer, 0, buffer2, 0, 23);
+        Buffer.BlockCopy(buffer, 0, buffer2, 0, 19);
         // This assumes the last byte of the buffer is the zone marker, so it only holds for values
         // formatted to exactly 28 bytes.
         Buffer.BlockCopy(buffer, buffer.Length - 1, buffer2, buffer2.Length - 1, 1);
