@@ -1,0 +1,78 @@
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.Provider.Interfaces;
+
+public delegate void VpnCertificateInfoUpdated();
+
+public delegate void CaCertificateInfoUpdated();
+
+/// <summary>
+/// Which certificate the next controller round must renew.
+/// </summary>
+public enum CertificationForceUpdate
+{
+    NoUpdate,
+    VpnCert,
+    NextCaCert
+}
+
+public interface ICaCertificateFetcher
+{
+    string GetCaCertificate(ControllerUrl controllerUrl);
+
+    string GetNextCaCertificate();
+}
+
+public interface IVpnCertificateFetcher
+{
+    string SignVpnCertificate(string rsaPublicKey);
+}
+
+/// <summary>
+/// Holds the controller's CA certificate and the user's VPN certificate.
+/// </summary>
+public interface ICertificateProvider
+{
+    string CaCertificate { get; set; }
+
+    CertificationForceUpdate CertificationForceUpdate { get; set; }
+
+    string VpnCertificate { get; }
+
+    string RetrieveCaCertificate(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher, ISecureStorage storage, bool throwIfNotStoredInSystem);
+
+    bool RetrieveVpnCertificate(IVpnCertificateFetcher fetcher, ISecureStorage storage, string storageName);
+
+    void CleanLoginTokens();
+}
+
+/// <summary>
+/// A key pair in PEM form.
+/// </summary>
+public record KeyPair(string PrivateKey, string PublicKey);
+
+public interface ISslProvider
+{
+    KeyPair GenerateKeyPair();
+
+    /// <summary>
+    /// The client certificate, key included, to hand to the VPN driver.
+    /// </summary>
+    string CreateCertificate(KeyPair keyPair, string signedCertificate);
+}
+
+/// <summary>
+/// Holds the session's tokens and their validity.
+/// </summary>
+public interface ITokenProvider
+{
+    ClaimsToken? ClaimsToken { get; set; }
+
+    TokenValidity ClaimsTokenValidity { get; set; }
+
+    AuthenticationData? AuthenticationData { get; set; }
+
+    AuthorizationData? AuthorizationData { get; set; }
+}
