@@ -14,10 +14,14 @@ namespace Shared.Tests;
 public class ControllerConnectionTests(ControllerFixture controller)
 {
     [Fact]
-    public void InitializeController_WithTheLinksFingerprint_FetchesCaAndProvider()
+    public void InitializeController_WithTheProfileLink_FetchesCaAndProvider()
     {
+        var link = ControllerUrl.Parse(controller.StandIn.ProfileUrl);
+        Assert.Equal("Local controller", link.ProfileName);
+        Assert.Equal(controller.Url.Url, link.Url);
+
         var client = new ControllerClient();
-        client.LoginApi.InitializeController(controller.Url, controller.StandIn.CaFingerprint.ToUpperInvariant(), "local", null,
+        client.LoginApi.InitializeController(link, link.CaFingerprint!.ToUpperInvariant(), link.IdentityProviderName, null,
             out var provider, out var caCertificate, out var fingerprint);
 
         Assert.IsType<CredentialProvider>(provider);

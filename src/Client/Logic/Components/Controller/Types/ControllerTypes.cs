@@ -4,11 +4,33 @@ using Shared.Client.Logic.Components.UserAction.Interfaces;
 namespace Shared.Client.Logic.Components.Controller.Types;
 
 /// <summary>
-/// The address of a controller.
+/// The address of a controller, and what a profile link carries besides:
+/// https://host:port/#ca=&lt;CA fingerprint&gt;&amp;idp=&lt;identity provider&gt;&amp;name=&lt;profile name&gt;.
 /// </summary>
 public class ControllerUrl(Uri url)
 {
     public Uri Url { get; } = url;
+
+    public string? CaFingerprint { get; private init; }
+
+    public string? IdentityProviderName { get; private init; }
+
+    public string? ProfileName { get; private init; }
+
+    /// <exception cref="UriFormatException">The link is no absolute URL.</exception>
+    public static ControllerUrl Parse(string link)
+    {
+        var uri = new Uri(link);
+        var fields = uri.Fragment.TrimStart('#').Split('&', StringSplitOptions.RemoveEmptyEntries)
+            .Select(field => field.Split('=', 2))
+            .ToDictionary(field => field[0], field => Uri.UnescapeDataString(field.ElementAtOrDefault(1) ?? ""));
+        return new ControllerUrl(new UriBuilder(uri) { Fragment = "" }.Uri)
+        {
+            CaFingerprint = fields.GetValueOrDefault("ca"),
+            IdentityProviderName = fields.GetValueOrDefault("idp"),
+            ProfileName = fields.GetValueOrDefault("name")
+        };
+    }
 
     public override string ToString() => Url.ToString();
 }
