@@ -109,4 +109,6 @@ public class AuthorizationData(AuthorizationResponseContract contract)
     public bool ProxyAutoConfigPersist => contract.ProxyAutoConfigPersist;
     public string? TrustedNetworkCheckDnsSuffix => contract.TrustedNetworkCheckDnsSuffix;
     public List<object> RingfenceRules => contract.RingfenceRules;
+    public string? ClientUpdateUrl => contract.ClientUpdateUrl;
+    public bool ForceClientUpdate => contract.ForceClientUpdate;
 }

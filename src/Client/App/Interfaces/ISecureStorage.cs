@@ -1,10 +1,20 @@
+using Shared.Client.Logic.IdentityProviders;
+
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
-/// The platform's store for secrets: CA certificates, client certificates and on-boarding cookies.
+/// The platform's store for secrets: CA certificates, client certificates, on-boarding cookies,
+/// remembered credentials and OIDC refresh tokens.
 /// </summary>
 public interface ISecureStorage
 {
+    /// <summary>
+    /// The store was replaced from a blob the UI kept.
+    /// </summary>
+    event Action? OnReload;
+
+    void StoreCaCertificate(string host, string caCertificate);
+
     /// <summary>
     /// The CA certificate installed for the host, or null.
     /// </summary>
@@ -29,4 +39,28 @@ public interface ISecureStorage
     string? FetchOnBoardingCookie(string key);
 
     void StoreOnBoardingCookie(string key, string cookie);
+
+    Credentials? FetchCredentials(string profile);
+
+    bool HasCredentials(string profile);
+
+    void StoreCredentials(Credentials credentials, string profile);
+
+    void RemoveCredentials(string profile);
+
+    /// <summary>
+    /// The JSON of the provider's OIDC refresh token, or null.
+    /// </summary>
+    string? FetchOidcRefreshToken(string providerName);
+
+    void StoreOidcRefreshToken(string providerName, string json);
+
+    void RemoveOidcRefreshToken(string providerName);
+
+    /// <summary>
+    /// Replaces the whole store with a blob the UI kept.
+    /// </summary>
+    void SaveFromBlob(string blob);
+
+    void Wipe();
 }

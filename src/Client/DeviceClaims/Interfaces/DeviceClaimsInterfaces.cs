@@ -6,6 +6,18 @@ namespace Shared.Client.DeviceClaims.Interfaces;
 public interface ISystemInformationProvider
 {
     DeviceInfo DeviceInfo { get; }
+
+    /// <summary>
+    /// The device a web UI runs on, as its browser reports it.
+    /// </summary>
+    void SetWebInformation(string locale, string os, string deviceId, object browser);
+
+    IEnumerable<System.Net.NetworkInformation.NetworkInterface> GetFilteredNetworkInterfaces();
+
+    /// <summary>
+    /// The DNS suffixes of the networks the device is in.
+    /// </summary>
+    IEnumerable<string> GetFilteredDnsSuffixes();
 }
 
 /// <summary>

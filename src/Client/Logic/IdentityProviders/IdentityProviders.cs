@@ -1,5 +1,6 @@
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Cryptography;
 
 namespace Shared.Client.Logic.IdentityProviders;
@@ -10,6 +11,11 @@ namespace Shared.Client.Logic.IdentityProviders;
 public abstract class IdentityProvider(string name)
 {
     public string Name { get; } = name;
+
+    /// <summary>
+    /// Renewing a claims token needs the user.
+    /// </summary>
+    public virtual bool RequireUiAction => true;
 
     public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject contract) => contract.Type switch
     {
@@ -34,9 +40,13 @@ public abstract class IdentityProvider(string name)
 /// <summary>
 /// Signs in with a user name and password.
 /// </summary>
-public class CredentialProvider(string name) : IdentityProvider(name)
+public class CredentialProvider(string name) : IdentityProvider(name), IRememberMe
 {
     public Credentials? Credentials { get; set; }
+
+    public bool RememberMe { get; set; }
+
+    public override bool RequireUiAction => !RememberMe;
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
     {

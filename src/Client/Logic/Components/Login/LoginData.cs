@@ -17,6 +17,15 @@ public class LoginData
 
     public IOtpSeed? OnBoardingOtpSeed { get; set; }
 
+    public string? OnBoardingOtpMessage { get; set; }
+
+    public string? OnBoardingUsername { get; set; }
+
+    /// <summary>
+    /// The sign-in may use the credentials stored for the profile.
+    /// </summary>
+    public bool UseStoredCredentials { get; set; }
+
     public List<IConsumable> Consumables { get; } = [];
 
     public Toggle? ForceKeepMeSignedIn { get; set; }

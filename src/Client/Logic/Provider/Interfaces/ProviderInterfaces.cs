@@ -68,11 +68,26 @@ public interface ISslProvider
 /// </summary>
 public interface ITokenProvider
 {
+    event Action<ClaimsToken>? OnClaimsTokenUpdated;
+
+    event Action? OnClaimsTokenExpired;
+
+    event Func<AuthorizationData, Task>? OnEntitlementTokensUpdated;
+
     ClaimsToken? ClaimsToken { get; set; }
 
     TokenValidity ClaimsTokenValidity { get; set; }
 
+    TokenValidity EntitlementTokensValidity { get; set; }
+
     AuthenticationData? AuthenticationData { get; set; }
 
     AuthorizationData? AuthorizationData { get; set; }
+
+    EntitlementToken? GetEntitlementToken(string siteName);
+
+    /// <summary>
+    /// Forgets the tokens of the session that ended.
+    /// </summary>
+    void CleanUp();
 }

@@ -75,13 +75,32 @@ public class AuthorizationResponseContract
     public bool ProxyAutoConfigPersist { get; set; }
     public string? TrustedNetworkCheckDnsSuffix { get; set; }
     public List<object> RingfenceRules { get; set; } = [];
+    public string? ClientUpdateUrl { get; set; }
+    public bool ForceClientUpdate { get; set; }
 
     public AuthorizationData ParseAuthorizationData() => new(this);
 }
 
-public record ControllerDefinedClientSettings(Toggle KeepMeSignedIn);
+/// <summary>
+/// Client settings the controller decides.
+/// </summary>
+public record ControllerDefinedClientSettings
+{
+    public Toggle KeepMeSignedIn { get; init; }
+    public Toggle SamlAutoSignIn { get; init; }
+    public Toggle AutoStart { get; init; }
+}
 
-public record ProfileSettingsContract(bool ControlledByAdmin, bool Force);
+/// <summary>
+/// The profiles an administrator configures for the client, in a version; forced ones apply
+/// without asking the user.
+/// </summary>
+public record ProfileSettingsContract(bool ControlledByAdmin, bool Force, int Version, List<ProfileSettingContract>? Profiles);
+
+/// <summary>
+/// A profile link the controller configures.
+/// </summary>
+public record ProfileSettingContract(string Name, string Url);
 
 public class CertificateContract
 {

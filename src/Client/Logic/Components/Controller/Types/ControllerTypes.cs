@@ -60,3 +60,18 @@ public record MotdConsumable(string Host, string Message) : IConsumable
 {
     public static MotdConsumable GetFullScreen(string host, string message) => new(host, message);
 }
+
+/// <summary>
+/// The controller asks for a second factor while the claims token is renewed.
+/// </summary>
+public record RenewalMfaConsumable(
+    string OtpMessage,
+    Func<PostAuthenticationResponse, Task> OnNewClaimsToken,
+    Action OnAuthenticationExpired,
+    Action OnLogout,
+    Func<Task> OnCollectiveFailover) : IConsumable;
+
+/// <summary>
+/// The claims token needs the user to renew it; the error is the one of the last try.
+/// </summary>
+public record TokenRenewalConsumable(Action OnRenewalCompleted, Ui.Types.ErrorMessage? Error = null) : IConsumable;

@@ -8,9 +8,9 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     /// </summary>
     public class EnterPasswordCertificateAction : UserAction
     {
-        public RemedyProperties? RemedyProperties { get; }
+        public RemedyProperties? RemedyProperties { get; init; }
         
-        public Func<SignedData>? CreateSignedDataFunction { get; }
+        public Func<SignedData>? CreateSignedDataFunction { get; init; }
         
         public override string Type => "enterPasswordCertificate";
     }

@@ -7,9 +7,9 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class EnterPasswordExternalAction : UserAction
 {
-    public RemedyProperties? RemedyProperties { get; }
+    public RemedyProperties? RemedyProperties { get; init; }
 
-    public string? Name { get; }
+    public string? Name { get; init; }
 
     public override string Type => "enterPasswordExternal";
 }
