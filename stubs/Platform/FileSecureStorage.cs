@@ -13,6 +13,7 @@ public class FileSecureStorage(string folder) : ISecureStorage
     private const string NextCaCertificates = "nextCaCertificates";
     private const string ClientCertificates = "clientCertificates";
     private const string OnBoardingCookies = "onBoardingCookies";
+    private const string OidcRefreshTokens = "oidcRefreshTokens";
 
     private readonly string _path = Path.Combine(folder, "secure-storage.json");
     private readonly object _lock = new();
@@ -48,6 +49,12 @@ public class FileSecureStorage(string folder) : ISecureStorage
 
     public void StoreOnBoardingCookie(string key, string cookie) => Change(sections => sections[OnBoardingCookies][key] = cookie);
 
+    public string? FetchOidcRefreshToken(string providerName) => Fetch(OidcRefreshTokens, providerName);
+
+    public void StoreOidcRefreshToken(string providerName, string json) => Change(sections => sections[OidcRefreshTokens][providerName] = json);
+
+    public void RemoveOidcRefreshToken(string providerName) => Change(sections => sections[OidcRefreshTokens].Remove(providerName));
+
     private string? Fetch(string section, string key)
     {
         lock (_lock)
@@ -71,7 +78,7 @@ public class FileSecureStorage(string folder) : ISecureStorage
         var sections = File.Exists(_path)
             ? JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(_path))!
             : new();
-        foreach (var section in new[] { CaCertificates, NextCaCertificates, ClientCertificates, OnBoardingCookies })
+        foreach (var section in new[] { CaCertificates, NextCaCertificates, ClientCertificates, OnBoardingCookies, OidcRefreshTokens })
         {
             sections.TryAdd(section, new());
         }

@@ -1,7 +1,8 @@
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
-/// The platform's store for secrets: CA certificates, client certificates and on-boarding cookies.
+/// The platform's store for secrets: CA certificates, client certificates, on-boarding cookies and
+/// OIDC refresh tokens.
 /// </summary>
 public interface ISecureStorage
 {
@@ -29,4 +30,13 @@ public interface ISecureStorage
     string? FetchOnBoardingCookie(string key);
 
     void StoreOnBoardingCookie(string key, string cookie);
+
+    /// <summary>
+    /// The JSON of the provider's stored refresh token, or null.
+    /// </summary>
+    string? FetchOidcRefreshToken(string providerName);
+
+    void StoreOidcRefreshToken(string providerName, string json);
+
+    void RemoveOidcRefreshToken(string providerName);
 }

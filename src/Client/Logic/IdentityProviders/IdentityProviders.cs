@@ -1,5 +1,7 @@
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.IdentityProviders.Interfaces;
+using Shared.Client.Tokens;
 using Shared.Cryptography;
 
 namespace Shared.Client.Logic.IdentityProviders;
@@ -14,9 +16,17 @@ public abstract class IdentityProvider(string name)
     public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject contract) => contract.Type switch
     {
         "Credentials" => new CredentialProvider(contract.Name),
-        "Saml" => new SamlProvider(contract.Name),
+        "Saml" => new SamlProvider(contract.Name) { LoginUrl = contract.LoginUrl },
+        "Oidc" => new OidcProvider(contract),
+        "Certificate" => new CertificateProvider(contract.Name),
         _ => throw new ArgumentException($"Identity provider type '{contract.Type}' is not supported.")
     };
+
+    /// <summary>
+    /// Whether renewing the token needs the user; only a remembered password or an OIDC refresh
+    /// token renews without them.
+    /// </summary>
+    public virtual bool RequireUiAction => true;
 
     public virtual LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
         => new() { ProviderName = Name, DeviceId = deviceInfo.DeviceId, Hostname = deviceInfo.Hostname };
@@ -34,9 +44,13 @@ public abstract class IdentityProvider(string name)
 /// <summary>
 /// Signs in with a user name and password.
 /// </summary>
-public class CredentialProvider(string name) : IdentityProvider(name)
+public class CredentialProvider(string name) : IdentityProvider(name), IRememberMe
 {
     public Credentials? Credentials { get; set; }
+
+    public bool RememberMe { get; set; }
+
+    public override bool RequireUiAction => !RememberMe;
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
     {
@@ -63,6 +77,11 @@ public class CredentialProvider(string name) : IdentityProvider(name)
 /// </summary>
 public class SamlProvider(string name) : IdentityProvider(name)
 {
+    /// <summary>
+    /// The provider's sign-in page, which sends the SAML response to the relay URL it is given.
+    /// </summary>
+    public string? LoginUrl { get; init; }
+
     public string? SamlResponse { get; set; }
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
@@ -73,6 +92,39 @@ public class SamlProvider(string name) : IdentityProvider(name)
     }
 
     public override void DiscardToken(bool force = false) => SamlResponse = null;
+}
+
+/// <summary>
+/// Signs in with a certificate of the platform's certificate store: its key signs the challenge the
+/// controller gave with the provider's details.
+/// </summary>
+public class CertificateProvider(string name) : IdentityProvider(name)
+{
+    private SignedData? _signedData;
+
+    /// <summary>
+    /// The certificate the user chose.
+    /// </summary>
+    public SecureCertificate? SecureCertificate { get; set; }
+
+    /// <summary>
+    /// Signs the challenge of freshly fetched provider details; without a PIN the cached one is used.
+    /// </summary>
+    /// <exception cref="Exceptions.ErrorMessageException">The PIN is wrong.</exception>
+    public void SignChallenge(ProviderNameObject details, string? pin, bool cachePin)
+        => _signedData = SecureCertificate!.Sign(details.Challenge ?? "", pin, cachePin);
+
+    public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
+    {
+        var contract = base.CreateAuthenticationContract(deviceInfo);
+        contract.SignedData = _signedData;
+        return contract;
+    }
+
+    /// <summary>
+    /// A challenge is signed for one sign-in.
+    /// </summary>
+    public override void DiscardToken(bool force = false) => _signedData = null;
 }
 
 public class Credentials(string username, SecureBytes securePassword)

@@ -18,9 +18,12 @@ public static class ControllerOnBoarding
     /// Null when the provider does not know the user before the sign-in.
     /// </summary>
     public static string? DistinguishedOnBoardingCookieKey(string caCertificate, IdentityProvider provider, DeviceInfo deviceInfo)
-        => provider is CredentialProvider { Credentials: { } credentials }
-            ? DistinguishedOnBoardingCookieKey(caCertificate, credentials.Username, deviceInfo)
-            : null;
+        => provider switch
+        {
+            CredentialProvider { Credentials: { } credentials } => DistinguishedOnBoardingCookieKey(caCertificate, credentials.Username, deviceInfo),
+            OidcProvider { Username: { } username } => DistinguishedOnBoardingCookieKey(caCertificate, username, deviceInfo),
+            _ => null
+        };
 
     public static string? DistinguishedOnBoardingCookieKey(string caCertificate, string username, DeviceInfo deviceInfo)
         => string.IsNullOrEmpty(caCertificate) || string.IsNullOrEmpty(username)

@@ -13,6 +13,8 @@ public class LoginContract
     public string? Username { get; set; }
     public string? Password { get; set; }
     public string? SamlResponse { get; set; }
+    public string? IdToken { get; set; }
+    public SignedData? SignedData { get; set; }
     public string? OnBoardingCookie { get; set; }
     public OnBoardingOtp? Otp { get; set; }
 }
@@ -93,11 +95,20 @@ public class PublicKeyContract
     public string PublicKey { get; set; } = "";
 }
 
+/// <summary>
+/// An identity provider's details: its SAML sign-in page, its OIDC endpoints and client id, or for
+/// a certificate provider a fresh challenge to sign.
+/// </summary>
 public class ProviderNameObject
 {
     public Guid Id { get; set; }
     public string Name { get; set; } = "";
     public string Type { get; set; } = "";
+    public string? LoginUrl { get; set; }
+    public string? AuthorizationEndpoint { get; set; }
+    public string? TokenEndpoint { get; set; }
+    public string? ClientId { get; set; }
+    public string? Challenge { get; set; }
 }
 
 public class OtpInitializeRequestContract
@@ -144,6 +155,7 @@ public class EnterPasswordContract
 }
 
 /// <summary>
-/// Data signed with the user's certificate, proving the certificate for a password remedy.
+/// Data signed with the user's certificate, proving the certificate at sign-in or for a password
+/// remedy: the certificate (base64 DER), the data and the signature (base64).
 /// </summary>
-public class SignedData;
+public record SignedData(string Certificate, string Data, string Signature);
