@@ -22,13 +22,14 @@ sealed class ControllerConfig
     public List<OnDemandClaimConfig> OnDemandClaims { get; init; } = [];
     public List<DeviceScriptConfig> DeviceScripts { get; init; } = [];
     public string? NextCaCertificate { get; init; }
+    public string? ClientUpdate { get; init; }
 }
 
 sealed record IdentityProviderConfig(Guid Id, string Name, string Type);
 
 sealed record UserConfig(
     string Username, string Password, string IdentityProvider, List<string>? Groups, string? OnBoardingOtp,
-    string? TotpSecret, string? RadiusCode, string? Fido2PublicKey, DateTimeOffset? PasswordExpires);
+    string? TotpSecret, string? RadiusCode, string? Fido2PublicKey, int? PasswordExpiresInDays);
 
 sealed record OtpProviderConfig(Guid Id, string Name, string Kind);
 

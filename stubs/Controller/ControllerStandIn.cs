@@ -4,8 +4,10 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.WebUtilities;
 
 namespace Controller;
 
@@ -20,6 +22,8 @@ public sealed class ControllerStandIn
     readonly Jwt _jwt;
     readonly OtpStore _otp = new();
     readonly ConcurrentDictionary<(UserConfig User, string DeviceId), string> _onBoardingCookies = new();
+    readonly ConcurrentDictionary<string, (UserConfig User, string? RedirectUri)> _oidcCodes = new();
+    readonly ConcurrentDictionary<string, UserConfig> _oidcRefreshTokens = new();
 
     public WebApplication App { get; }
     public string CaCertificatePem { get; }
@@ -38,6 +42,12 @@ public sealed class ControllerStandIn
         _config = JsonSerializer.Deserialize<ControllerConfig>(File.ReadAllText(configPath), JsonSerializerOptions.Web)!;
         _pki = new Pki(_dataDir);
         _jwt = new Jwt(_pki.SigningKey);
+        var certificates = Directory.CreateDirectory(Path.Combine(_dataDir, "certificates")).FullName;
+        foreach (var user in _config.Users.Where(u => Provider(u.IdentityProvider)?.Type == "Certificate"))
+        {
+            var file = Path.Combine(certificates, user.Username + ".p12");
+            if (!File.Exists(file)) File.WriteAllBytes(file, _pki.IssuePkcs12(user.Username, user.Password));
+        }
 
         CaCertificatePem = _pki.Ca.ExportCertificatePem();
         CaFingerprint = Convert.ToHexStringLower(SHA256.HashData(_pki.Ca.RawData));
@@ -111,6 +121,41 @@ public sealed class ControllerStandIn
             return Authenticated(user, ClaimsToken(user, null), cookie);
         });
 
+        app.MapGet("/saml/{name}/login", (HttpRequest request, string name) =>
+            SignInPage(request, name, "Saml", request.Query["RelayState"], user => new()
+            {
+                ["SAMLResponse"] = _jwt.Sign(new { sub = user.Username, identityProvider = name, expires = Expires(5) }),
+            }));
+
+        app.MapGet("/oidc/{name}/authorize", (HttpRequest request, string name) =>
+            request.Query["client_id"] != Provider(name)?.Id.ToString() ? Fail(400, "Unknown client") :
+            SignInPage(request, name, "Oidc", request.Query["redirect_uri"], user =>
+            {
+                var code = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+                _oidcCodes[code] = (user, request.Query["redirect_uri"]);
+                return new() { ["code"] = code, ["state"] = request.Query["state"] };
+            }));
+
+        app.MapPost("/oidc/{name}/token", async (HttpRequest request, string name) =>
+        {
+            var form = await request.ReadFormAsync();
+            var user = form["client_id"] != Provider(name)?.Id.ToString() ? null : (string?)form["grant_type"] switch
+            {
+                "authorization_code" => _oidcCodes.TryRemove(form["code"].ToString(), out var grant) && grant.RedirectUri == form["redirect_uri"] ? grant.User : null,
+                "refresh_token" => _oidcRefreshTokens.TryRemove(form["refresh_token"].ToString(), out var owner) ? owner : null,
+                _ => null,
+            };
+            if (user is null || user.IdentityProvider != name) return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
+            var refreshToken = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+            _oidcRefreshTokens[refreshToken] = user;
+            var idToken = _jwt.Sign(new { sub = user.Username, preferred_username = user.Username, identityProvider = name, expires = Expires(5) });
+            return Results.Json(new { id_token = idToken, refresh_token = refreshToken, token_type = "Bearer" });
+        });
+
+        app.MapGet("/client-update", (HttpContext context) => Bearer(context) is null ? BadClaimsToken()
+            : _config.ClientUpdate is { } file ? Results.File(Path.Combine(_configDir, file), "application/octet-stream", Path.GetFileName(file))
+            : Fail(404, "No client update"));
+
         app.MapGet("/authorization/", (HttpContext context) =>
         {
             if (Bearer(context) is not { } s) return BadClaimsToken();
@@ -128,7 +173,7 @@ public sealed class ControllerStandIn
                 proxyAutoConfigPersist = false,
                 trustedNetworkCheckDnsSuffix = (string?)null,
                 ringfenceRules = Array.Empty<object>(),
-                clientUpdateUrl = (string?)null,
+                clientUpdateUrl = _config.ClientUpdate is null ? null : $"{context.Request.Scheme}://{context.Request.Host}/client-update",
                 forceClientUpdate = false,
             });
         });
@@ -159,13 +204,11 @@ public sealed class ControllerStandIn
             return path is not null && File.Exists(path) ? Results.Json(new { certificate = File.ReadAllText(path) }) : Fail(404, "No next CA");
         });
 
-        app.MapGet("/identity-providers/{name}", (string name) =>
-            _config.IdentityProviders.FirstOrDefault(p => p.Name == name) is { } provider
-                ? Results.Json(provider) : Fail(404, "Unknown identity provider"));
+        app.MapGet("/identity-providers/{name}", (HttpRequest request, string name) =>
+            ProviderDetails(request, Provider(name)));
 
-        app.MapGet("/identity-providers/by-id/{id}", (string id) =>
-            _config.IdentityProviders.FirstOrDefault(p => Guid.TryParse(id, out var guid) && p.Id == guid) is { } provider
-                ? Results.Json(provider) : Fail(404, "Unknown identity provider"));
+        app.MapGet("/identity-providers/by-id/{id}", (HttpRequest request, string id) =>
+            ProviderDetails(request, _config.IdentityProviders.FirstOrDefault(p => Guid.TryParse(id, out var guid) && p.Id == guid)));
 
         app.MapGet("/device-scripts/download", (HttpContext context, string[] name) => Bearer(context) is null
             ? BadClaimsToken()
@@ -193,18 +236,69 @@ public sealed class ControllerStandIn
         });
     }
 
+    IdentityProviderConfig? Provider(string? name) => _config.IdentityProviders.FirstOrDefault(p => p.Name == name);
+
     IResult? CheckLogin(LoginContract login, out UserConfig user)
     {
         user = null!;
-        var provider = _config.IdentityProviders.FirstOrDefault(p => p.Name == login.ProviderName);
+        var provider = Provider(login.ProviderName);
         if (provider is null) return Fail(400, "Unknown identity provider");
-        if (provider.Type != "Credentials") return Fail(400, $"Identity provider type {provider.Type} is not supported");
-        var match = _config.Users.FirstOrDefault(u =>
-            u.IdentityProvider == provider.Name && u.Username == login.Username && u.Password == login.Password);
+        // The user the sign-in proves: password, SAML response, ID token or the signature of our challenge.
+        var username = provider.Type switch
+        {
+            "Credentials" => _config.Users.Any(u => u.IdentityProvider == provider.Name && u.Username == login.Username && u.Password == login.Password)
+                ? login.Username : null,
+            "Saml" => TokenUser(login.SamlResponse, provider.Name),
+            "Oidc" => TokenUser(login.IdToken, provider.Name),
+            "Certificate" => login.SignedData is { } signed && _jwt.Verify(signed.Data) is not null
+                ? _pki.Signer(signed.Certificate, Encoding.UTF8.GetBytes(signed.Data), signed.Signature) : null,
+            _ => null,
+        };
+        var match = _config.Users.FirstOrDefault(u => u.IdentityProvider == provider.Name && u.Username == username);
         if (match is null) return Fail(401, "Invalid user name or password", "Login");
         user = match;
         return null;
     }
+
+    string? TokenUser(string? token, string provider) =>
+        _jwt.Verify(token) is { } claims && (string?)claims["identityProvider"] == provider ? (string?)claims["sub"] : null;
+
+    IResult ProviderDetails(HttpRequest request, IdentityProviderConfig? p)
+    {
+        if (p is null) return Fail(404, "Unknown identity provider");
+        var root = $"{request.Scheme}://{request.Host}/{p.Type.ToLowerInvariant()}/{Uri.EscapeDataString(p.Name)}";
+        return Results.Json(new
+        {
+            p.Id, p.Name, p.Type,
+            loginUrl = p.Type == "Saml" ? root + "/login" : null,
+            authorizationEndpoint = p.Type == "Oidc" ? root + "/authorize" : null,
+            tokenEndpoint = p.Type == "Oidc" ? root + "/token" : null,
+            clientId = p.Type == "Oidc" ? p.Id.ToString() : null,
+            challenge = p.Type == "Certificate"
+                ? _jwt.Sign(new { nonce = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)), expires = Expires(5) }) : null,
+        });
+    }
+
+    /// <summary>
+    /// The sign-in page of an external provider: a form (GET, so curl can fill it in with query
+    /// parameters); the right user name and password send the browser to returnUrl with the answer.
+    /// </summary>
+    IResult SignInPage(HttpRequest request, string name, string type, string? returnUrl, Func<UserConfig, Dictionary<string, string?>> answer)
+    {
+        if (Provider(name)?.Type != type || string.IsNullOrEmpty(returnUrl)) return Fail(400, "Unknown identity provider or no address to return to");
+        var query = request.Query;
+        var user = _config.Users.FirstOrDefault(u =>
+            u.IdentityProvider == name && u.Username == (string?)query["username"] && u.Password == (string?)query["password"]);
+        if (user is not null) return Results.Redirect(QueryHelpers.AddQueryString(returnUrl, answer(user)));
+        var hidden = string.Concat(query.Where(q => q.Key is not ("username" or "password")).Select(q =>
+            $"<input type=\"hidden\" name=\"{WebUtility.HtmlEncode(q.Key)}\" value=\"{WebUtility.HtmlEncode(q.Value)}\">"));
+        return Results.Content(
+            $"<!DOCTYPE html><title>Sign in</title><form>{hidden}<input name=\"username\" placeholder=\"User name\"> " +
+            "<input name=\"password\" type=\"password\" placeholder=\"Password\"> <button>Sign in</button></form>",
+            "text/html", statusCode: query.ContainsKey("username") ? 401 : 200);
+    }
+
+    static string Expires(int minutes) => DateTime.UtcNow.AddMinutes(minutes).ToString(IsoFormat, CultureInfo.InvariantCulture);
 
     Session? Bearer(HttpContext context)
     {
@@ -236,7 +330,7 @@ public sealed class ControllerStandIn
             ["username"] = user.Username,
             ["distinguishedName"] = $"CN={user.Username},OU={user.IdentityProvider}",
             ["identityProvider"] = user.IdentityProvider,
-            ["expires"] = DateTime.UtcNow.AddMinutes(_config.ClaimsTokenMinutes).ToString(IsoFormat, CultureInfo.InvariantCulture),
+            ["expires"] = Expires(_config.ClaimsTokenMinutes),
             ["claims"] = claims,
         });
     }
@@ -288,8 +382,8 @@ public sealed class ControllerStandIn
         dnsSearchDomains = Array.Empty<string>(),
         blockLocalDnsRequests = false,
         enforceWindowsNetworkProfileAsDomain = false,
-        passwordWarning = user.PasswordExpires is { } expires && expires - DateTimeOffset.UtcNow <= TimeSpan.FromDays(14)
-            ? new { message = "Your password expires soon", expires = expires.UtcDateTime.ToString(IsoFormat, CultureInfo.InvariantCulture) }
+        passwordWarning = user.PasswordExpiresInDays is { } days && days <= 14
+            ? new { message = "Your password expires soon", expires = Expires(days * 24 * 60) }
             : null,
         inactivityTimeoutMinutes = _config.InactivityTimeoutMinutes,
         networkInactivityTimeoutEnabled = _config.NetworkInactivityTimeoutEnabled,
@@ -316,9 +410,11 @@ sealed record BearerContract(string? ClaimsToken, string? UntrustedClaimsToken);
 
 sealed record OtpAnswer(string? Otp, string? State);
 
+sealed record SignedDataContract(string Certificate, string Data, string Signature);
+
 sealed record LoginContract(
     string? ProviderName, string? DeviceId, string? Hostname, string? Username, string? Password,
-    string? SamlResponse, string? OnBoardingCookie, OtpAnswer? Otp);
+    string? SamlResponse, string? IdToken, SignedDataContract? SignedData, string? OnBoardingCookie, OtpAnswer? Otp);
 
 sealed record OtpInitializeRequest(string? UserPassword, Guid ProviderId);
 

@@ -3,6 +3,7 @@ using System.Buffers.Text;
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
@@ -70,6 +71,43 @@ sealed class Pki
         var now = DateTimeOffset.UtcNow;
         using var certificate = Issue(request, Ca, CaKey, now.AddMinutes(-5), now.AddDays(days));
         return certificate.ExportCertificatePem();
+    }
+
+    /// <summary>
+    /// A client certificate with its key as PKCS#12: the certificate readable by anyone (as on a smart
+    /// card), the key encrypted with the PIN.
+    /// </summary>
+    public byte[] IssuePkcs12(string username, string pin)
+    {
+        using var key = RSA.Create(2048);
+        using var certificate = X509Certificate2.CreateFromPem(IssueClientCertificate(key, username, 365));
+        var certificates = new Pkcs12SafeContents();
+        certificates.AddCertificate(certificate);
+        var keys = new Pkcs12SafeContents();
+        keys.AddShroudedKey(key, pin, new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 100_000));
+        var builder = new Pkcs12Builder();
+        builder.AddSafeContentsUnencrypted(certificates);
+        builder.AddSafeContentsUnencrypted(keys);
+        builder.SealWithoutIntegrity();
+        return builder.Encode();
+    }
+
+    /// <summary>Common name of a certificate issued by our CA whose key made the signature; otherwise null.</summary>
+    public string? Signer(string certificateBase64, byte[] data, string signatureBase64)
+    {
+        try
+        {
+            using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(certificateBase64));
+            using var chain = new X509Chain();
+            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            chain.ChainPolicy.CustomTrustStore.Add(Ca);
+            using var key = certificate.GetRSAPublicKey();
+            return chain.Build(certificate) && key is not null
+                && key.VerifyData(data, Convert.FromBase64String(signatureBase64), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                ? certificate.GetNameInfo(X509NameType.SimpleName, false) : null;
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException) { return null; }
     }
 
     static CertificateRequest Request(X500DistinguishedName subject, RSA key) =>

@@ -22,6 +22,11 @@ public sealed class ControllerFixture : IAsyncLifetime
 
     public string SigningPublicKey => File.ReadAllText(Path.Combine(_dataFolder, "signing-public.pem"));
 
+    /// <summary>
+    /// The PKCS#12 client certificates the stand-in issued to the certificate provider's users.
+    /// </summary>
+    public string CertificateFolder => Path.Combine(_dataFolder, "certificates");
+
     private string _dataFolder = "";
 
     public async Task InitializeAsync()
@@ -40,6 +45,17 @@ public sealed class ControllerFixture : IAsyncLifetime
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    /// <summary>
+    /// Follows a sign-in link as a browser would, the form filled in, to the client's listener;
+    /// returns the listener's page.
+    /// </summary>
+    public static async Task<string> SignInAtLinkAsync(string link, string username, string password)
+    {
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        using var redirect = await browser.GetAsync($"{link}&username={username}&password={password}");
+        return await browser.GetStringAsync(redirect.Headers.Location);
     }
 
     /// <summary>
