@@ -416,7 +416,7 @@ public class StatusProvider : IActionCenterConsumer
             if (!settings.PinCaching)
             {
                 (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate
-                    .RemoveCertificatePin();
+                    ?.RemoveCertificatePin();
             }
             SendCurrentState();
         }
