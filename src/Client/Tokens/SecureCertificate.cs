@@ -46,5 +46,10 @@ public class SecureCertificate(ICertificateStore store, X509Certificate2 certifi
         return new SignedData(Convert.ToBase64String(certificate.RawData), data, Convert.ToBase64String(signature));
     }
 
+    /// <summary>
+    /// A PIN that worked is cached.
+    /// </summary>
+    public bool HasPin => _pin != null;
+
     public void RemoveCertificatePin() => _pin = null;
 }

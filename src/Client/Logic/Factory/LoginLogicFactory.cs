@@ -14,7 +14,7 @@ namespace Shared.Client.Logic.Factory;
 /// </summary>
 public class LoginLogicFactory(IActionCenter actionCenter, AppSettings appSettings, IControllerLoginApi loginApi,
     ISecureStorage secureStorage, ISettingsManager settingsManager, ProviderHandlerFactory providerHandlerFactory,
-    IFido2Authenticator? fido2Authenticator)
+    IFido2Authenticator? fido2Authenticator, ICertificateStore certificateStore)
 {
     /// <param name="isSso">A single sign-on client has no prompt to wait at: it always signs in automatically.</param>
     public LoginLogic Create(LoginData loginData, Func<bool> shouldAutoLogin, bool isSso) =>
@@ -28,6 +28,10 @@ public class LoginLogicFactory(IActionCenter actionCenter, AppSettings appSettin
             secureStorage, settingsManager, loginData, provider),
         OidcProvider provider => new ConnectOidcLoginHandler(actionCenter, appSettings, loginApi, secureStorage,
             providerHandlerFactory, loginData, provider),
+        SamlProvider provider => new ConnectSamlLoginHandler(actionCenter, appSettings, loginApi, providerHandlerFactory,
+            loginData, provider),
+        CertificateProvider provider => new ConnectCertificateLoginHandler(actionCenter, appSettings, loginApi,
+            certificateStore, loginData, provider),
         _ => throw new ArgumentException($"No sign-in for {loginData.IdentityProvider}.")
     };
 }
