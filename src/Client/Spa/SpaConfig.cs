@@ -9,3 +9,14 @@ public class SpaConfig
 
     public string? Key { get; set; }
 }
+
+/// <summary>
+/// A site's SPA key with the way it is sent: "none" without a key, else "udp-tcp" (a UDP packet
+/// before the TCP connect).
+/// </summary>
+public record SpaConfigWithMode(string Mode, string? Name, string? Key)
+{
+    public SpaConfigWithMode(SpaConfig spa) : this(spa.Key == null ? "none" : "udp-tcp", spa.Name, spa.Key)
+    {
+    }
+}

@@ -47,11 +47,33 @@ public class SiteInfo
     public string Name { get; set; } = "";
     public string? SpaKey { get; set; }
     public string? SpaKeyName { get; set; }
+    public string? Description { get; set; }
+    public List<string>? Routes { get; set; }
+    public List<string>? ExcludedRoutes { get; set; }
+    public List<GatewayInfo> Gateways { get; set; } = [];
+    public List<BrokerInfo> ConnectionBrokers { get; set; } = [];
+    public bool EntitlementBasedRouting { get; set; }
+}
+
+public class GatewayInfo
+{
+    public string Name { get; set; } = "";
+    public string Host { get; set; } = "";
+    public string VpnProtocol { get; set; } = "";
+    public int Weight { get; set; }
+}
+
+public class BrokerInfo
+{
+    public string Name { get; set; } = "";
+    public string Host { get; set; } = "";
 }
 
 public class TokenInfo
 {
     public string TokenId { get; set; } = "";
+    public string? AllocatedIpv4 { get; set; }
+    public string? AllocatedIpv6 { get; set; }
 }
 
 public class SiteEntitlements

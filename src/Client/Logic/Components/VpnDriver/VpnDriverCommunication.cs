@@ -24,7 +24,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
 	/// into IOException after the status is set to Disconnected and any multi-user mapping is
 	/// removed.
 	/// </summary>
-	public class VpnDriverCommunication
+	public partial class VpnDriverCommunication : IVpnDriver, IVpnDriverControlChannelCommunication
 	{
 		public delegate void PauseOrResumeDelegate(bool pause);
 
@@ -46,6 +46,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
 			var service = new VpnDriverRpcService(this);
 			_rpc = new VpnRpc(service, vpnDriverCommunicationFactory);
 			_rpc.OnDisconnected += HandleDisconnect;
+			JoinDriverInterfaces();
 
 			// Multi-user mode is on only when the shim loads; a missing DLL is the normal
 			// single-user case and is not logged.

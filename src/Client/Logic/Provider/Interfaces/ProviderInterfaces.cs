@@ -1,5 +1,9 @@
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Gateway.Types;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Client.Spa;
 using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Provider.Interfaces;
@@ -35,6 +39,8 @@ public interface IVpnCertificateFetcher
 /// </summary>
 public interface ICertificateProvider
 {
+    event VpnCertificateInfoUpdated OnVpnCertificateUpdated;
+
     string CaCertificate { get; set; }
 
     CertificationForceUpdate CertificationForceUpdate { get; set; }
@@ -46,6 +52,8 @@ public interface ICertificateProvider
     bool RetrieveVpnCertificate(IVpnCertificateFetcher fetcher, ISecureStorage storage, string storageName);
 
     void CleanLoginTokens();
+
+    SpaConfig GetSpa(EntitlementToken entitlementToken);
 }
 
 /// <summary>
@@ -75,4 +83,32 @@ public interface ITokenProvider
     AuthenticationData? AuthenticationData { get; set; }
 
     AuthorizationData? AuthorizationData { get; set; }
+}
+
+public delegate void SiteConfigUpdated(SiteConfig siteConfig);
+
+/// <summary>
+/// The sites to hand to the VPN driver and the statuses the driver reports for them.
+/// </summary>
+public interface ISiteStatusProvider
+{
+    event SiteConfigUpdated? OnSiteConfigUpdated;
+
+    SiteConfig? SiteConfig { get; }
+
+    Sites? Sites { get; set; }
+
+    bool Suspended { get; }
+
+    /// <summary>
+    /// A VPN certificate and entitlement tokens are there, and the session is not suspended.
+    /// </summary>
+    bool ArePrerequisitesFulfilled();
+
+    /// <summary>
+    /// The gateways marked disconnected since the last call.
+    /// </summary>
+    List<DisconnectedGateway> PopDisconnectedSites();
+
+    void SetAllSitesDisconnected();
 }
