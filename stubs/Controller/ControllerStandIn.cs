@@ -136,7 +136,8 @@ public sealed class ControllerStandIn
         app.MapPost("/authentication/enter-password", (HttpContext context, EnterPasswordRequest request) =>
         {
             if (Bearer(context) is not { } s) return BadClaimsToken();
-            return request.Password == s.User.Password
+            // A reason remedy names no provider; any reason given adds its claim.
+            return (request.ProviderId is null ? !string.IsNullOrWhiteSpace(request.Password) : request.Password == s.User.Password)
                 ? Authenticated(s.User, ClaimsToken(s.User, Claims(s), request.ClaimSuffix))
                 : Fail(401, "Invalid password", "Password");
         });
@@ -324,6 +325,6 @@ sealed record OtpInitializeRequest(string? UserPassword, Guid ProviderId);
 
 sealed record OtpRequest(string ClaimSuffix, string? Otp, Guid ProviderId, string? State);
 
-sealed record EnterPasswordRequest(string ClaimSuffix, string? Password);
+sealed record EnterPasswordRequest(string ClaimSuffix, string? Password, string? ProviderId);
 
 sealed record CsrRequest(string? PublicKey);

@@ -28,7 +28,7 @@ public class ControllerLoginTests(ControllerFixture controller)
         await client.LoginApi.LoginAsync(SignIn(client, "alice", "alice-password"), new AuthenticationDisplayMessages());
 
         Assert.Equal("alice", client.Tokens.ClaimsToken!.Info.Username);
-        Assert.Equal("Site A", Assert.Single(client.Tokens.AuthorizationData!.Tokens).SiteInfo.Name);
+        Assert.Equal(new[] { "Site A", "Site B" }, client.Tokens.AuthorizationData!.Tokens.Select(token => token.SiteInfo.Name));
 
         using var vpnCertificate = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(client.Certificates.VpnCertificate), null);
         using var ca = X509Certificate2.CreateFromPem(controller.StandIn.CaCertificatePem);
