@@ -22,6 +22,8 @@ public class Sites(Dictionary<string, SiteStatus> statuses)
 public record SiteStatus(string Status, string? Ip = null, List<string>? Access = null, VpnErrorCode Error = VpnErrorCode.None)
 {
     public static readonly SiteStatus Disconnected = new("disconnected");
+
+    public override string ToString() => $"{Status} {Ip} [{string.Join(", ", Access ?? [])}] {Error}";
 }
 
 public record Site(
