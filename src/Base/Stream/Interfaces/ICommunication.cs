@@ -11,3 +11,15 @@ public interface ICommunication : IDisposable
 
     byte[] Read(int extraTimeout = 0);
 }
+
+/// <summary>
+/// Accepts connections and raises <see cref="OnConnectionOpen"/> for each one.
+/// </summary>
+public interface ICommunicationServer : IDisposable
+{
+    event ConnectionOpenDelegate? OnConnectionOpen;
+
+    void Start();
+}
+
+public delegate void ConnectionOpenDelegate(ICommunication communication);

@@ -107,4 +107,9 @@ public class ProfileConfigurationUpdateAction(Func<Task> apply) : UserAction
 public class ReconnectFallbackProfileAction(string profile) : UserAction
 {
     public string Profile { get; } = profile;
+
+    /// <summary>
+    /// The user's answer: go back to the profile (true) or stay (false).
+    /// </summary>
+    public bool Accepted { get; set; }
 }

@@ -20,7 +20,7 @@ public class EmpowerIncomingContractLogic(StatusProvider statusProvider)
             statusProvider.ActionCenter as IActionCenterSession);
         if (result.Error != null)
         {
-            throw new RemoteInvocationException(result.Error, ErrorCode, null);
+            throw new RemoteInvocationException(result.Error, ErrorCode, (object?)null);
         }
 
         return Task.FromResult(result.Result);
