@@ -81,8 +81,9 @@ public class EmpowerRpcServiceHandshake(StatusProvider statusProvider)
         {
             await _rpc!.NotifyAsync(method, arguments).ConfigureAwait(false);
         }
-        catch (Exception e) when (e is ConnectionLostException or ObjectDisposedException or IOException)
+        catch (Exception e)
         {
+            // The connection may have ended meanwhile; the next state goes to the UIs still there.
             Log.Debug($"UI notification '{method}' not sent: {e.Message}");
         }
     }

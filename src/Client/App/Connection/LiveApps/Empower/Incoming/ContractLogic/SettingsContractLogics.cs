@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.App.Connection.LiveApps.Empower.View;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -80,7 +81,7 @@ public class SetSystemInformationContractLogic(SetSystemInformationContract cont
         StatusProvider statusProvider, IActionCenterSession actionCenter)
     {
         statusProvider.SetSystemInformation(contract.Locale, contract.Os, contract.Browser?.Version ?? "", contract.DeviceId,
-            (object?)contract.Browser ?? "", contract.Host);
+            contract.Browser ?? new BrowserInformation(), contract.Host);
         return Answers.Done;
     }
 }
