@@ -152,8 +152,8 @@ public sealed class ControllerStandIn
             return Results.Json(new { id_token = idToken, refresh_token = refreshToken, token_type = "Bearer" });
         });
 
-        app.MapGet("/client-update", (HttpContext context) => Bearer(context) is null ? BadClaimsToken()
-            : _config.ClientUpdate is { } file ? Results.File(Path.Combine(_configDir, file), "application/octet-stream", Path.GetFileName(file))
+        app.MapGet("/client-update", () => _config.ClientUpdate is { } file
+            ? Results.Json(new { name = Path.GetFileName(file), content = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(_configDir, file))) })
             : Fail(404, "No client update"));
 
         app.MapGet("/authorization/", (HttpContext context) =>

@@ -118,6 +118,9 @@ public class SignInTests(ControllerFixture controller)
         prompt.SetCertificateThumbprint(Assert.Single(prompt.Certificates!).Id);
         await prompt.SubmitWithProcessingAsync();
         Assert.False(await _session.RunAsync(until: () => prompt.ShowPinUi));
+        prompt.SetCancelPin();
+        await prompt.SubmitAsync();
+        Assert.False(await _session.RunAsync(until: () => !prompt.ShowPinUi));
 
         prompt.Pin = new NetworkCredential("", "wrong-pin").SecurePassword;
         await prompt.SubmitWithProcessingAsync();

@@ -35,7 +35,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
 	/// </summary>
 	protected override Task HandleCancelAsync(CertificateLoginAction action)
 	{
-		action.SetCancelPin();
+		action.Pin = null;
 		action.ShowPinUi = false;
 		return Task.CompletedTask;
 	}
@@ -65,11 +65,15 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
 
 	protected override async Task HandleInputAsync(CertificateLoginAction action)
 	{
-		action.CancelPinUi = false;
-		if (action.Refresh)
+		// A cancelled PIN prompt closes; a refresh lists the certificates again.
+		if (action.CancelPinUi || action.Refresh)
 		{
-			action.Refresh = false;
-			await DefaultActionDataAsync(action).ConfigureAwait(false);
+			if (action.Refresh)
+			{
+				await DefaultActionDataAsync(action).ConfigureAwait(false);
+			}
+
+			action.CancelPinUi = action.Refresh = action.ShowPinUi = false;
 			await RequestNewInputAsync(action).ConfigureAwait(false);
 			return;
 		}
