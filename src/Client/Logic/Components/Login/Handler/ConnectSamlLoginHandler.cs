@@ -67,7 +67,7 @@ public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
 			var switchUser = action.SwitchUser;
 			action.SwitchUser = false;
 			action.LoginInProgress = true;
-			_providerHandler?.CleanUp();
+			CleanProviderHandler();
 			_providerHandler = _providerHandlerFactory.CreateProviderHandler(_provider, false)!;
 			await _providerHandler.RenewTokenAsync(() =>
 			{
