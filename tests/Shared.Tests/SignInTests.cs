@@ -19,8 +19,10 @@ using Shared.Cryptography;
 
 namespace Shared.Tests;
 
-[Collection(nameof(ControllerFixture))]
-public class SignInTests(ControllerFixture controller)
+/// <summary>
+/// With a controller of its own: on-boarding bob registers his secret there for good.
+/// </summary>
+public class SignInTests(ControllerFixture controller) : IClassFixture<ControllerFixture>
 {
     private readonly SignInSession _session = new(controller);
 
