@@ -40,7 +40,8 @@ sealed record SiteConfig(
 sealed record GatewayConfig(string Name, string Host, string VpnProtocol, int Weight);
 
 sealed record EntitlementConfig(
-    string Name, List<string>? Users, List<string> PolicyNames, List<JsonElement> Actions, List<JsonElement>? Conditions);
+    string Name, List<string>? Users, List<string> PolicyNames, List<JsonElement> Actions, List<JsonElement>? Conditions,
+    List<JsonElement>? AppShortcuts);
 
 sealed record OnDemandClaimConfig(string Name, string Command, JsonElement? Args);
 

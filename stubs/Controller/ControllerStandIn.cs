@@ -365,7 +365,7 @@ public sealed class ControllerStandIn
                 siteEntitlements = new
                 {
                     siteName = site.Name,
-                    entitlements = entitlements.Select(e => new { e.Name, e.PolicyNames, e.Actions, conditions = e.Conditions ?? [] }),
+                    entitlements = entitlements.Select(e => new { e.Name, e.PolicyNames, e.Actions, conditions = e.Conditions ?? [], appShortcuts = e.AppShortcuts ?? [] }),
                 },
             }));
         }

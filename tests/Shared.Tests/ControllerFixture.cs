@@ -91,10 +91,14 @@ public sealed class ControllerClient
         var systemInformation = new SystemInformation();
         Storage = new FileSecureStorage(Directory.CreateTempSubdirectory().FullName);
         Certificates = new CertificateProvider(Storage, Tokens);
-        var api = new ControllerApi(Storage, systemInformation, Certificates, Tokens, new Setup(),
-            new DeviceClaimsHandler(systemInformation), new OverrideSrcIpProvider(), 10);
-        LoginApi = new ControllerLoginApi(api, Certificates, Storage, Tokens, false);
+        DeviceClaims = new DeviceClaimsHandler(systemInformation);
+        Api = new ControllerApi(Storage, systemInformation, Certificates, Tokens, new Setup(), DeviceClaims, new OverrideSrcIpProvider(), 10);
+        LoginApi = new ControllerLoginApi(Api, Certificates, Storage, Tokens, false);
     }
+
+    public DeviceClaimsHandler DeviceClaims { get; }
+
+    public ControllerApi Api { get; }
 
     public TokenProvider Tokens { get; } = new();
 

@@ -5,9 +5,17 @@ using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.App;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
@@ -16,6 +24,7 @@ using Shared.Client.Tokens;
 using Shared.Communication;
 using Shared.Cryptography;
 using Shared.Service;
+using Platform;
 using Vpnd;
 
 namespace Shared.Tests;
@@ -27,6 +36,7 @@ public sealed class VpnDriverTests(ControllerFixture controller) : IDisposable
     private readonly int _port = ControllerFixture.FreePort();
     private VpnDriverStandIn? _vpnd;
     private VpnDriverLogic? _logic;
+    private Func<Task>? _sessionRound;
 
     public void Dispose()
     {
@@ -45,13 +55,19 @@ public sealed class VpnDriverTests(ControllerFixture controller) : IDisposable
     /// <summary>
     /// Alice signed in, her sites handed to the driver as the service joins the pieces.
     /// </summary>
+    private async Task<LoginData> SignInAliceAsync(ControllerClient client)
+    {
+        client.LoginApi.InitializeController(controller.Url, controller.StandIn.CaFingerprint, "local", null, out var provider, out _, out _);
+        ((CredentialProvider)provider).Credentials = new Credentials("alice", new SecureBytes("alice-password"u8.ToArray()));
+        var loginData = new LoginData { ControllerUrl = controller.Url, IdentityProvider = provider };
+        await client.LoginApi.LoginAsync(loginData, new AuthenticationDisplayMessages());
+        return loginData;
+    }
+
     private async Task<(ControllerClient Client, SiteStatusProvider Sites, VpnDriverCommunication Driver)> ConnectAliceAsync()
     {
         var client = new ControllerClient();
-        client.LoginApi.InitializeController(controller.Url, controller.StandIn.CaFingerprint, "local", null, out var provider, out _, out _);
-        ((CredentialProvider)provider).Credentials = new Credentials("alice", new SecureBytes("alice-password"u8.ToArray()));
-        await client.LoginApi.LoginAsync(new LoginData { ControllerUrl = controller.Url, IdentityProvider = provider }, new AuthenticationDisplayMessages());
-
+        await SignInAliceAsync(client);
         var sites = new SiteStatusProvider(client.Tokens, client.Certificates);
         var driver = new VpnDriverCommunication(new TcpTextCommunicationFactory("127.0.0.1", _port));
         _logic = new VpnDriverLogic(driver, new RetryTimer(1), sites, client.Certificates);
@@ -59,16 +75,58 @@ public sealed class VpnDriverTests(ControllerFixture controller) : IDisposable
         return (client, sites, driver);
     }
 
+    /// <summary>
+    /// Alice's signed-in session as the connected-logic factory joins it; each processing round runs
+    /// its logics as the session does, the controller logic's part (new entitlement tokens when they
+    /// are expiring) done here.
+    /// </summary>
+    private async Task<(SiteStatusProvider Sites, ActionCenter Actions)> StartSessionAsync()
+    {
+        StartVpnd();
+        var client = new ControllerClient();
+        var loginData = await SignInAliceAsync(client);
+        var actions = new ActionCenter();
+        var factory = new ConnectedLogicFactory(actions, client.Tokens, client.Certificates, client.DeviceClaims, client.Api,
+            new ProviderHandlerFactory(client.Storage, client.Certificates, "127.0.0.1", actions.SendSamlLink),
+            new AppSettings(ClientType.Connector, new Setup()), null!, new SystemInformation(),
+            new VersionUpdateLogic(client.Storage, null!, _folder, 10), new LogPackageHandler(), null, null, "127.0.0.1", _port, 60);
+        var sites = factory.CreateSiteStatusProvider(loginData);
+        _logic = factory.CreateVpnDriverLogic(sites);
+        var userActions = factory.CreateUserActionLifeCycleLogic(loginData);
+        var sitesLogic = factory.CreateSitesLogic(client.Tokens, userActions, sites);
+        var apps = factory.CreateClientAppLogic(client.Tokens, sitesLogic, userActions);
+        apps.ParseEntitlementToken(client.Tokens.AuthorizationData!.SiteEntitlements);
+        sites.UpdateSiteConfig();
+        _sessionRound = async () =>
+        {
+            await userActions.ProcessAsync();
+            if (client.Tokens.EntitlementTokensValidity == TokenValidity.Expiring)
+            {
+                await client.Api.UpdateEntitlementTokensAsync();
+            }
+
+            var changed = sites.GetSitesOnChange(out var statuses);
+            await sitesLogic.SynchronizeSitesAsync(statuses, changed, Time.GetTimeInSecondsSinceStart());
+            await apps.ProcessAsync();
+        };
+        return (sites, actions);
+    }
+
     private async Task ProcessUntil(Func<bool> done)
     {
         for (var i = 0; i < 200 && !done(); i++)
         {
             _logic!.Process(Time.GetTimeInSecondsSinceStart());
+            await (_sessionRound?.Invoke() ?? Task.CompletedTask);
             await Task.Delay(100);
         }
 
         Assert.True(done());
     }
+
+    private static List<string> Access(SiteStatusProvider sites, string site) => sites.Sites?.Statuses.GetValueOrDefault(site)?.Access ?? [];
+
+    private static T? Pending<T>(ActionCenter actions) => actions.GetPendingConsumerActions().OfType<T>().SingleOrDefault();
 
     private static bool Shows(SiteStatusProvider sites, string site, string status, string? ip = null)
         => sites.Sites?.Statuses.GetValueOrDefault(site) is { } siteStatus && siteStatus.Status == status && siteStatus.Ip == ip;
@@ -93,6 +151,29 @@ public sealed class VpnDriverTests(ControllerFixture controller) : IDisposable
         var login = await LoginAsync(client, driver, "Site A", new RemedyRecorder());
         Assert.True(login.Result, login.Error?.Message);
         await ProcessUntil(() => sites.Sites!.Statuses["Site A"].Access is ["web"]);
+    }
+
+    [Fact]
+    public async Task AlicesSession_ChannelsLogIn_AndAnsweredRemediesGiveAccess()
+    {
+        var (sites, actions) = await StartSessionAsync();
+        await ProcessUntil(() => Access(sites, "Site A") is ["web"] && Pending<DisplayMessageAction>(actions) != null && Pending<MfaAction>(actions) != null);
+        Assert.Equal(["Wiki", "Desktop"], actions.AppShortcutStore!.Shortcuts.Select(app => app.Name));
+
+        Pending<DisplayMessageAction>(actions)!.Respond();
+        await ProcessUntil(() => Access(sites, "Site A") is ["web", "notice"]);
+        Assert.Null(Pending<DisplayMessageAction>(actions));
+
+        var mfa = Pending<MfaAction>(actions)!;
+        Assert.Empty(Access(sites, "Site B"));
+        mfa.Otp = "000000";
+        mfa.Respond();
+        await ProcessUntil(() => mfa.ErrorMessage != null);
+        Assert.Same(mfa, Pending<MfaAction>(actions));
+        mfa.Otp = ControllerFixture.Totp(mfa.Secret!);
+        mfa.Respond();
+        await ProcessUntil(() => Access(sites, "Site B") is ["intranet"]);
+        Assert.Null(Pending<MfaAction>(actions));
     }
 
     [Fact]

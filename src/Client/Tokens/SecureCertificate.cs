@@ -46,5 +46,7 @@ public class SecureCertificate(ICertificateStore store, X509Certificate2 certifi
         return new SignedData(Convert.ToBase64String(certificate.RawData), data, Convert.ToBase64String(signature));
     }
 
+    public bool HasCachedPin => _pin != null;
+
     public void RemoveCertificatePin() => _pin = null;
 }

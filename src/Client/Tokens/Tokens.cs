@@ -89,6 +89,16 @@ public class Entitlement
 {
     public string Name { get; set; } = "";
     public List<string> PolicyNames { get; set; } = [];
+    public List<EntitlementApp> AppShortcuts { get; set; } = [];
+}
+
+/// <summary>
+/// An app an entitlement gives: its name and its link.
+/// </summary>
+public class EntitlementApp
+{
+    public string Name { get; set; } = "";
+    public string Url { get; set; } = "";
 }
 
 /// <summary>

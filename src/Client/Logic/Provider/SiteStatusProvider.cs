@@ -3,13 +3,14 @@ using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Spa;
+using Shared.Client.Tokens;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Provider;
 
 /// <summary>
 /// Builds the VPN driver's site config from the entitlement tokens and the VPN certificate, again
-/// whenever the certificate changes, and keeps the site statuses the driver reports.
+/// whenever either changes, and keeps the site statuses the driver reports.
 /// </summary>
 public class SiteStatusProvider : ISiteStatusProvider, IDisposable
 {
@@ -24,6 +25,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
         _certificateProvider.OnVpnCertificateUpdated += UpdateSiteConfig;
+        _tokenProvider.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdated;
     }
 
     public event SiteConfigUpdated? OnSiteConfigUpdated;
@@ -104,5 +106,15 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
         }
     }
 
-    public void Dispose() => _certificateProvider.OnVpnCertificateUpdated -= UpdateSiteConfig;
+    public void Dispose()
+    {
+        _certificateProvider.OnVpnCertificateUpdated -= UpdateSiteConfig;
+        _tokenProvider.OnEntitlementTokensUpdated -= HandleEntitlementTokensUpdated;
+    }
+
+    private Task HandleEntitlementTokensUpdated(AuthorizationData authorizationData)
+    {
+        UpdateSiteConfig();
+        return Task.CompletedTask;
+    }
 }

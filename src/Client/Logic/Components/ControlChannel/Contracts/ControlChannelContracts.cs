@@ -84,7 +84,17 @@ public class SessionRemovedContract
     public string Reason { get; set; } = "";
 }
 
-public class AppContract;
+/// <summary>
+/// An app a gateway offers, by its id in the update.
+/// </summary>
+public class AppContract
+{
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+
+    [JsonPropertyName("url")]
+    public string Url { get; set; } = "";
+}
 
 public class AppsContract
 {
