@@ -1,13 +1,13 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Shared.Base.Types;
+using Shared.Client.App;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Types;
-using Shared.Client.App;
-using Shared.Client.DeviceClaims;
-using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;

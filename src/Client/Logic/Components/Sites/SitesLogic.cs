@@ -8,7 +8,6 @@ using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
