@@ -34,6 +34,11 @@ public class ErrorMessageException : Exception
 public class ApiVersionIncompatibleException(string message, Exception innerException) : Exception(message, innerException);
 
 /// <summary>
+/// The VPN driver does not work; the session cannot go on.
+/// </summary>
+public class VpnDriverMalfunctionException(string message) : Exception(message);
+
+/// <summary>
 /// A sign-in stopped because the profile group falls over to its next profile.
 /// </summary>
 public class CollectiveFailoverPendingException : Exception;
