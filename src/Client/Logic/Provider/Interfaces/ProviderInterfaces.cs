@@ -54,6 +54,8 @@ public interface ICertificateProvider
     void CleanLoginTokens();
 
     SpaConfig GetSpa(EntitlementToken entitlementToken);
+
+    void RemoveClientCertificate(ControllerUrl controllerUrl);
 }
 
 /// <summary>

@@ -56,7 +56,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
 
 	protected override bool CanAutoLogin(bool allowAutoLogin)
 	{
-		return allowAutoLogin && _provider.SecureCertificate?.HasPin == true;
+		return allowAutoLogin && _provider.SecureCertificate?.HasCachedPin == true;
 	}
 
 	protected override void RemoveErrorMessages(CertificateLoginAction action)
@@ -97,7 +97,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
 		}
 
 		_provider.SecureCertificate = certificate;
-		action.ShowPinUi = pin == null && !certificate.HasPin;
+		action.ShowPinUi = pin == null && !certificate.HasCachedPin;
 		if (action.ShowPinUi)
 		{
 			await RequestNewInputAsync(action).ConfigureAwait(false);
