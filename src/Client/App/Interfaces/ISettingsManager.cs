@@ -1,4 +1,5 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.Logic.Components.Controller.Contracts;
 
 namespace Shared.Client.App.Interfaces;
 
@@ -33,6 +34,16 @@ public interface ISettingsManager
 
     UiControllerSettingsContract UiControllerSettings { get; set; }
 
+    /// <summary>
+    /// The user's profiles in their order.
+    /// </summary>
+    IReadOnlyList<SavedProfile> Profiles { get; set; }
+
+    /// <summary>
+    /// The last profile configuration each controller sent.
+    /// </summary>
+    IReadOnlyList<StoredProfileConfiguration> ProfileConfigurations { get; set; }
+
     void AddOrUpdateConfirmedMessageOfTheDay(string collective, string message);
 
     bool IsMessageOfTheDayConfirmed(string collective, string message);
@@ -44,3 +55,14 @@ public interface ISettingsManager
 /// Seconds the session shows "connecting" before it shows the sites it has.
 /// </summary>
 public record TimeoutSettings(int ConnectingStatusTimeout);
+
+/// <summary>
+/// A profile as the settings keep it; its identity provider is rebuilt from the provider's type.
+/// </summary>
+public record SavedProfile(string Name, string Url, string? CaFingerprint, string? Grouping, string IdentityProvider,
+    string IdentityProviderType, bool RememberMe);
+
+/// <summary>
+/// A controller's profile configuration and whether it was applied.
+/// </summary>
+public record StoredProfileConfiguration(string ControllerHost, string CaFingerprint, ProfileSettingsContract Settings, bool Applied);

@@ -32,6 +32,11 @@ public interface ISessionLogic
 
     bool IsSuspended { get; }
 
+    /// <summary>
+    /// When the profile's controller was last found unavailable; the default when it was not.
+    /// </summary>
+    DateTimeOffset UnavailableAt { get; set; }
+
     void LogExtraInfo(string systemTempDir);
 }
 
