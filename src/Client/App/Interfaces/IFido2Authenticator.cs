@@ -1,15 +1,15 @@
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
-/// The user's FIDO2 security key.
+/// The platform's FIDO2 authenticator (security key).
 /// </summary>
 public interface IFido2Authenticator
 {
     bool PinRequired { get; }
 
     /// <summary>
-    /// The base64 signature of the base64 challenge.
+    /// Signs the controller's base64 challenge and returns the base64 signature.
     /// </summary>
-    /// <exception cref="UnauthorizedAccessException">The PIN is wrong or missing.</exception>
+    /// <exception cref="System.Security.Cryptography.CryptographicException">The PIN is wrong or missing.</exception>
     string Sign(string challenge, string? pin);
 }

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
@@ -58,7 +60,8 @@ public class NoticeHandler(UserActionLifeCycleLogic logic, ISettingsManager sett
 /// Asks the user to renew the claims token: a password, a certificate PIN or a sign-in at the
 /// external provider. The renewal completes when the controller logic has the answer to send.
 /// </summary>
-public class TokenRenewalHandler(UserActionLifeCycleLogic logic, IdentityProvider provider) : UserActionLifeCycleHandler(logic)
+public class TokenRenewalHandler(UserActionLifeCycleLogic logic, IdentityProvider provider, IControllerApi controllerApi,
+    AppSettings appSettings) : UserActionLifeCycleHandler(logic)
 {
     private Action? _onRenewalCompleted;
 
@@ -99,8 +102,19 @@ public class TokenRenewalHandler(UserActionLifeCycleLogic logic, IdentityProvide
                 _onRenewalCompleted();
                 break;
             case CertificateProvider certificate:
-                certificate.SecureCertificate.Pin = renewal.Pin;
-                _onRenewalCompleted();
+                try
+                {
+                    certificate.SignChallenge(controllerApi.FetchIdentityProviderByName(certificate.Name), renewal.Pin,
+                        appSettings.PinCaching);
+                    _onRenewalCompleted();
+                }
+                catch (ErrorMessageException e)
+                {
+                    renewal.ErrorMessage = e.ErrorMessage;
+                    Logic.RequestNewInput(renewal);
+                }
+
+                renewal.Pin = null;
                 break;
             default:
                 var handler = Logic.CreateProviderHandler(provider, true);
@@ -210,10 +224,10 @@ public static class Mfa
 
         try
         {
-            return (fido2Authenticator ?? throw new UnauthorizedAccessException("No security key."))
+            return (fido2Authenticator ?? throw new CryptographicException("No security key."))
                 .Sign(fido2.Challenge, fido2Pin);
         }
-        catch (UnauthorizedAccessException e)
+        catch (CryptographicException e)
         {
             throw new ErrorMessageException(Resources.I18NHelper.Localize("Otp.Fido2Failed"), e.Message);
         }
