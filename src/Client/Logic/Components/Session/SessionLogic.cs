@@ -34,6 +34,7 @@ using Shared.Cryptography;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Utility.Json;
+using CertificateProvider = Shared.Client.Logic.IdentityProviders.CertificateProvider;
 
 namespace Shared.Client.Logic.Components.Session;
 

@@ -53,6 +53,13 @@ public interface ICertificateProvider
 
     void CleanLoginTokens();
 
+    /// <summary>
+    /// Stores the controller's next CA certificate, if it has one.
+    /// </summary>
+    void RetrieveNextCaCertificate(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher);
+
+    void RemoveClientCertificate(ControllerUrl controllerUrl);
+
     SpaConfig GetSpa(EntitlementToken entitlementToken);
 }
 
