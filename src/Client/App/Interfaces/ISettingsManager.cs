@@ -57,10 +57,11 @@ public interface ISettingsManager
 public record TimeoutSettings(int ConnectingStatusTimeout);
 
 /// <summary>
-/// A profile as the settings keep it; its identity provider is rebuilt from the provider's type.
+/// A profile as the settings keep it; its identity provider is rebuilt from the provider's type
+/// (and a SAML provider's sign-in page).
 /// </summary>
 public record SavedProfile(string Name, string Url, string? CaFingerprint, string? Grouping, string IdentityProvider,
-    string IdentityProviderType, bool RememberMe);
+    string IdentityProviderType, string? LoginUrl, bool RememberMe);
 
 /// <summary>
 /// A controller's profile configuration and whether it was applied.
