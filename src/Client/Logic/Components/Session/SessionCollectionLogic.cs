@@ -311,8 +311,17 @@ public class SessionCollectionLogic
 
         Log.Info($"Controller of {first.ToLogString()} is reachable again.");
         var action = _reconnectAction = new ReconnectFallbackProfileAction(first.Name);
-        action.OnUserInput += () => _sessionCollection.Select(first);
-        action.OnCancel += () => _ = session.ActionCenter.RemoveActionAsync(action);
+        action.OnUserInput += () =>
+        {
+            if (action.Accepted)
+            {
+                _sessionCollection.Select(first);
+            }
+            else
+            {
+                _ = session.ActionCenter.RemoveActionAsync(action);
+            }
+        };
         await session.ActionCenter.RequestActionAsync(action).ConfigureAwait(false);
     }
 
