@@ -1,16 +1,16 @@
 namespace Shared.Client.Logic.Components.DeviceNetwork;
 
 /// <summary>
-/// The device left a trusted network.
+/// The device left the trusted network; the session resumes.
 /// </summary>
 public delegate void Resume();
 
 /// <summary>
-/// An address of the device's network adapters changed.
+/// The device's addresses changed.
 /// </summary>
 public delegate void IpAddressChange();
 
 /// <summary>
-/// Listens to the operating system's network address changes until disposed.
+/// A subscription to the system's network address changes; disposing it ends it.
 /// </summary>
 public interface INetworkChangeSubscription : IDisposable;

@@ -13,6 +13,7 @@ using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
+using Shared.Client.Vpn;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Session;
@@ -36,10 +37,13 @@ public class SessionCollectionLogic
     private readonly AppSettings _appSettings;
     private readonly IVersionUpdateLogic _versionUpdateLogic;
     private readonly ISystemInformationProvider _systemInformation;
-    private readonly OverrideSrcIpProvider _overrideSrcIpProvider;
+    private readonly LogPackageHandler _logPackageHandler;
     private readonly IFido2Authenticator? _fido2Authenticator;
+    private readonly ICertificateStore? _certificateStore;
+    private readonly VpnDriverAddress _driverAddress;
     private readonly string _listenerHost;
     private readonly int _connectionTimeout;
+    private readonly int _deviceClaimsFrequencySeconds;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly RetryTimer _fallbackCheckTimer = new(FallbackCheckSeconds);
     private CancellationTokenSource? _selection;
@@ -51,10 +55,12 @@ public class SessionCollectionLogic
     /// </summary>
     /// <param name="listenerHost">The loopback host of the listener external sign-ins come back to.</param>
     /// <param name="connectionTimeout">Seconds a controller request may take.</param>
+    /// <param name="deviceClaimsFrequencySeconds">How often a signed-in session sends the device claims again.</param>
     public SessionCollectionLogic(SessionCollection sessionCollection, StatusProvider statusProvider,
         AppConfiguration appConfiguration, AppSettings appSettings, IVersionUpdateLogic versionUpdateLogic,
-        ISystemInformationProvider systemInformation, OverrideSrcIpProvider overrideSrcIpProvider,
-        IFido2Authenticator? fido2Authenticator, string listenerHost, int connectionTimeout)
+        ISystemInformationProvider systemInformation, LogPackageHandler logPackageHandler,
+        IFido2Authenticator? fido2Authenticator, ICertificateStore? certificateStore, VpnDriverAddress driverAddress,
+        string listenerHost, int connectionTimeout, int deviceClaimsFrequencySeconds)
     {
         _sessionCollection = sessionCollection;
         _statusProvider = statusProvider;
@@ -62,10 +68,13 @@ public class SessionCollectionLogic
         _appSettings = appSettings;
         _versionUpdateLogic = versionUpdateLogic;
         _systemInformation = systemInformation;
-        _overrideSrcIpProvider = overrideSrcIpProvider;
+        _logPackageHandler = logPackageHandler;
         _fido2Authenticator = fido2Authenticator;
+        _certificateStore = certificateStore;
+        _driverAddress = driverAddress;
         _listenerHost = listenerHost;
         _connectionTimeout = connectionTimeout;
+        _deviceClaimsFrequencySeconds = deviceClaimsFrequencySeconds;
         statusProvider.SessionCollectionLogic = this;
     }
 
@@ -337,14 +346,15 @@ public class SessionCollectionLogic
         var certificates = new CertificateProvider(storage, tokens);
         var deviceClaims = new DeviceClaimsHandler(_systemInformation);
         var controllerApi = new ControllerApi(storage, _systemInformation, certificates, tokens, _appSettings.Setup,
-            deviceClaims, _overrideSrcIpProvider, _connectionTimeout);
+            deviceClaims, new OverrideSrcIpProvider(), _connectionTimeout);
         var loginApi = new ControllerLoginApi(controllerApi, certificates, storage, tokens, false);
         var providerHandlerFactory = new ProviderHandlerFactory(storage, certificates, _listenerHost, actionCenter.SendSamlLink);
         var loginLogicFactory = new LoginLogicFactory(actionCenter, _appSettings, loginApi, storage,
             _appConfiguration.SettingsManager, providerHandlerFactory, _fido2Authenticator);
-        // MERGE: the lead's ConnectedLogicFactory takes these per-session pieces and the app-wide ones.
         var connectedLogicFactory = new ConnectedLogicFactory(actionCenter, tokens, certificates, deviceClaims,
-            controllerApi, providerHandlerFactory);
+            controllerApi, providerHandlerFactory, _appSettings, _appConfiguration.SettingsManager, _systemInformation,
+            _versionUpdateLogic, _logPackageHandler, _fido2Authenticator, _certificateStore, _driverAddress,
+            _deviceClaimsFrequencySeconds);
         var session = await SessionLogic.CreateAsync(actionCenter, profile, tokens, deviceClaims, loginLogicFactory,
             connectedLogicFactory, _appConfiguration, _versionUpdateLogic, _statusProvider, new SessionDetailsHandler(),
             certificates, _appSettings.ClientType, controllerApi, loginApi).ConfigureAwait(false);

@@ -58,9 +58,9 @@ public interface ICertificateProvider
     /// </summary>
     void RetrieveNextCaCertificate(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher);
 
-    void RemoveClientCertificate(ControllerUrl controllerUrl);
-
     SpaConfig GetSpa(EntitlementToken entitlementToken);
+
+    void RemoveClientCertificate(ControllerUrl controllerUrl);
 }
 
 /// <summary>
