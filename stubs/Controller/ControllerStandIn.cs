@@ -30,6 +30,11 @@ public sealed class ControllerStandIn
     public string CaFingerprint { get; }
     public string ProfileUrl { get; }
 
+    /// <summary>
+    /// The users that logged out, in their order.
+    /// </summary>
+    public ConcurrentQueue<string> LoggedOut { get; } = new();
+
     public static ControllerStandIn Create(string[] args) => new(args);
 
     ControllerStandIn(string[] args)
@@ -233,6 +238,7 @@ public sealed class ControllerStandIn
         {
             if (Bearer(context) is not { } s) return BadClaimsToken();
             app.Logger.LogInformation("{User} logged out", s.User.Username);
+            LoggedOut.Enqueue(s.User.Username);
             return Results.Json(new { });
         });
     }
