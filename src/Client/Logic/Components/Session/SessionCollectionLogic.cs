@@ -53,7 +53,7 @@ public class SessionCollectionLogic
     /// <summary>
     /// Becomes the status provider's session collection logic.
     /// </summary>
-    /// <param name="listenerHost">The loopback host of the listener external sign-ins come back to.</param>
+    /// <param name="listenerHost">The loopback address the listener external sign-ins come back to binds.</param>
     /// <param name="connectionTimeout">Seconds a controller request may take.</param>
     /// <param name="deviceClaimsFrequencySeconds">How often a signed-in session sends the device claims again.</param>
     public SessionCollectionLogic(SessionCollection sessionCollection, StatusProvider statusProvider,
