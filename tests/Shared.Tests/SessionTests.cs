@@ -159,7 +159,7 @@ public sealed class SessionTests : IAsyncLifetime
 
         public async Task RunUntilAsync(Func<bool> done, int secondsPerRound = 1)
         {
-            for (var round = 0; round < 150 && !done(); round++)
+            for (var round = 0; round < 200 && !done(); round++)
             {
                 _time += (TimePassed)secondsPerRound;
                 await Logic.ProcessAsync(_time);

@@ -1,5 +1,4 @@
 using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Shared.Client.Logic.Components.Session;
 
