@@ -28,6 +28,7 @@ public class ReasonAction(string id, string message, RemedyProperties remedyProp
 /// </summary>
 public class MfaAction(string id, string message, string? groupId) : UserAction(id, message, null, groupId)
 {
+    [System.Text.Json.Serialization.JsonIgnore]
     public IOtpSeed? Seed { get; private set; }
 
     public string? Secret { get; private set; }
