@@ -18,10 +18,14 @@ public class UiConnectionTests
     [Fact]
     public async Task WebClient_CallNotAllowedOnWeb_GetsNotAllowedAndChangesNothing()
     {
-        var appSettings = new AppSettings(ClientType.Web, new Setup());
+        var setup = new Setup();
+        var appSettings = new AppSettings(ClientType.Web, setup);
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var storage = new FileSecureStorage(folder);
+        var sessions = new SessionCollection(setup);
         // Only what the path reaches is real: the guard stops the call before any setting is stored.
-        var statusProvider = new StatusProvider(new SetupLogic(), new LogPackageHandler(), null!,
-            new FileSecureStorage(Directory.CreateTempSubdirectory().FullName), null!, null!, appSettings, new SessionCollection());
+        var statusProvider = new StatusProvider(new SetupLogic(setup, sessions, new FileSettingsManager(folder), storage, null!, 10),
+            new LogPackageHandler(), null!, storage, null!, null!, appSettings, sessions);
         var endPoint = new IPEndPoint(IPAddress.Loopback, ControllerFixture.FreePort());
         using var listener = new UiSocketListener(endPoint);
         _ = new UiConnections(listener, statusProvider, new EmpowerIncomingContractLogic(statusProvider), true);

@@ -14,7 +14,7 @@ namespace Shared.Client.Logic.Factory;
 /// </summary>
 public class LoginLogicFactory(IActionCenter actionCenter, AppSettings appSettings, IControllerLoginApi loginApi,
     ISecureStorage secureStorage, ISettingsManager settingsManager, ProviderHandlerFactory providerHandlerFactory,
-    IFido2Authenticator? fido2Authenticator, ICertificateStore certificateStore)
+    IFido2Authenticator? fido2Authenticator, ICertificateStore? certificateStore)
 {
     /// <param name="isSso">A single sign-on client has no prompt to wait at: it always signs in automatically.</param>
     public LoginLogic Create(LoginData loginData, Func<bool> shouldAutoLogin, bool isSso) =>

@@ -1,56 +1,116 @@
 using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
-/// PENDING (session issue): one session per profile group; the selected profile's is current.
+/// The user's profiles and the session of the selected one. A profile group is the profiles with
+/// the same <see cref="Profile.Grouping"/>, in their order; when each one's controller was last
+/// found unavailable decides which of them a failover goes on with.
 /// </summary>
-public class SessionCollection
+public class SessionCollection(Setup.Setup setup)
 {
+    private readonly object _lock = new();
+    private readonly Dictionary<string, DateTimeOffset> _unavailableAt = [];
+    private bool _selectionPending;
+
     public event Action<ISessionLogic?>? OnSessionChanging;
     public event Action? OnStartProfileSwitch;
 
-    public ISessionLogic? CurrentSessionLogic => throw new NotImplementedException("PENDING");
+    public ISessionLogic? CurrentSessionLogic { get; private set; }
 
-    public IEnumerable<Profile> Profiles => throw new NotImplementedException("PENDING");
+    public IEnumerable<Profile> Profiles => setup.Profiles;
 
-    public Profile? SelectedProfile => throw new NotImplementedException("PENDING");
-}
+    /// <summary>
+    /// The profile chosen last; its session is current once the processing loop switched to it.
+    /// </summary>
+    public Profile? SelectedProfile { get; private set; }
 
-/// <summary>
-/// PENDING (session issue): selects, switches, signs out, suspends and resumes the sessions, falls
-/// over inside a profile group, and runs the processing loop.
-/// </summary>
-public class SessionCollectionLogic
-{
-    public event Action? OnSendCurrentState;
-    public event Action? OnFinishProfileSwitch;
-    public event Action<string>? OnProfileSelected;
+    public bool SelectionPending
+    {
+        get
+        {
+            lock (_lock)
+            {
+                return _selectionPending;
+            }
+        }
+    }
 
-    public bool ProfileSelectionOngoing => throw new NotImplementedException("PENDING");
+    /// <summary>
+    /// Asks the processing loop to switch to the profile's session (none: no session).
+    /// </summary>
+    public void Select(Profile? profile)
+    {
+        lock (_lock)
+        {
+            SelectedProfile = profile;
+            _selectionPending = true;
+        }
 
-    public bool FailoverJustCompleted => throw new NotImplementedException("PENDING");
+        OnStartProfileSwitch?.Invoke();
+    }
 
-    public bool IsFallbackSession() => throw new NotImplementedException("PENDING");
+    /// <summary>
+    /// The selection asked for since the last call, if any.
+    /// </summary>
+    public bool TakeSelection(out Profile? profile)
+    {
+        lock (_lock)
+        {
+            profile = SelectedProfile;
+            var pending = _selectionPending;
+            _selectionPending = false;
+            return pending;
+        }
+    }
 
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup() => throw new NotImplementedException("PENDING");
+    /// <summary>
+    /// Makes the session current; the one it replaces leaves its unavailable time behind.
+    /// </summary>
+    public void SetCurrent(ISessionLogic? session)
+    {
+        OnSessionChanging?.Invoke(session);
+        if (CurrentSessionLogic != null)
+        {
+            Remember(CurrentSessionLogic);
+        }
 
-    public void Logout(bool clearCredentials, ErrorMessage? errorMessage) => throw new NotImplementedException("PENDING");
+        lock (_lock)
+        {
+            CurrentSessionLogic = session;
+            if (!_selectionPending)
+            {
+                SelectedProfile = session?.Profile;
+            }
+        }
+    }
 
-    public Task SuspendAsync() => throw new NotImplementedException("PENDING");
+    /// <summary>
+    /// The profiles of the profile's group in their order; the profile alone when it has none.
+    /// </summary>
+    public List<Profile> GetGroup(Profile profile) => profile.Grouping == null
+        ? [profile]
+        : setup.Profiles.Where(p => p.Grouping == profile.Grouping).ToList();
 
-    public void Resume() => throw new NotImplementedException("PENDING");
+    public DateTimeOffset GetUnavailableAt(Profile profile) => CurrentSessionLogic is { } current && current.Profile.Name == profile.Name
+        ? current.UnavailableAt
+        : _unavailableAt.GetValueOrDefault(profile.Name);
 
-    public void AbortProfileSelection() => throw new NotImplementedException("PENDING");
+    /// <summary>
+    /// Keeps the unavailable time of a session that ends.
+    /// </summary>
+    public void Remember(ISessionLogic session) => _unavailableAt[session.Profile.Name] = session.UnavailableAt;
 
-    public void MarkFailoverPending() => throw new NotImplementedException("PENDING");
+    public void ResetUnavailableAt(Profile profile)
+    {
+        foreach (var member in GetGroup(profile))
+        {
+            _unavailableAt.Remove(member.Name);
+        }
 
-    public void ClearFailoverJustCompleted() => throw new NotImplementedException("PENDING");
-
-    public void PortalBannerShown() => throw new NotImplementedException("PENDING");
-
-    public Task AddProfileConfigurationUserActionAsync(Func<Task> apply) => throw new NotImplementedException("PENDING");
-
-    public Task RemoveProfileConfigurationUserActionAsync() => throw new NotImplementedException("PENDING");
+        if (CurrentSessionLogic is { } current && GetGroup(profile).Any(member => member.Name == current.Profile.Name))
+        {
+            current.UnavailableAt = default;
+        }
+    }
 }

@@ -53,6 +53,11 @@ public interface ICertificateProvider
 
     void CleanLoginTokens();
 
+    /// <summary>
+    /// Stores the controller's next CA certificate, if it has one.
+    /// </summary>
+    void RetrieveNextCaCertificate(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher);
+
     SpaConfig GetSpa(EntitlementToken entitlementToken);
 
     void RemoveClientCertificate(ControllerUrl controllerUrl);

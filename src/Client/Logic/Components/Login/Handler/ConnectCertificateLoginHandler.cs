@@ -20,11 +20,11 @@ namespace Shared.Client.Logic.Components.Login.Handler;
 /// </summary>
 public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLoginAction>
 {
-	private readonly ICertificateStore _store;
+	private readonly ICertificateStore? _store;
 	private readonly CertificateProvider _provider;
 
 	public ConnectCertificateLoginHandler(IActionCenter actionCenter, AppSettings appSettings, IControllerLoginApi controllerLoginApi,
-			ICertificateStore store, LoginData loginData, CertificateProvider provider) : base(actionCenter, appSettings, controllerLoginApi, loginData)
+			ICertificateStore? store, LoginData loginData, CertificateProvider provider) : base(actionCenter, appSettings, controllerLoginApi, loginData)
 	{
 		_store = store;
 		_provider = provider;
@@ -41,13 +41,13 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
 	}
 
 	/// <summary>
-	/// Lists the store's certificates; the profile's current one keeps its instance (and its cached
-	/// PIN) and is selected.
+	/// Lists the store's certificates (none without a store); the profile's current one keeps its
+	/// instance (and its cached PIN) and is selected.
 	/// </summary>
 	protected override Task DefaultActionDataAsync(CertificateLoginAction action)
 	{
 		var current = _provider.SecureCertificate;
-		action.Certificates = _store.ListCertificates().Select(certificate => new SecureCertificate(_store, certificate))
+		action.Certificates = (_store?.ListCertificates() ?? []).Select(certificate => new SecureCertificate(_store!, certificate))
 				.Select(listed => listed.Id == current?.Id ? current : listed).ToList();
 		action.SelectedCertificate = action.Certificates.Find(listed => listed == current);
 		action.UsePinCaching = AppSettings.PinCaching;
