@@ -2,8 +2,6 @@ using System.Net;
 using Platform;
 using Shared.Base.Types;
 using Shared.Client.App;
-using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
-using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Controller.Types;
@@ -140,8 +138,7 @@ public class SignInTests(ControllerFixture controller) : IClassFixture<Controlle
     [Fact]
     public async Task MessageOfTheDay_ConfirmedOnce()
     {
-        var logic = new UserActionLifeCycleLogic(_session.Actions, _session.ProviderHandlers,
-            new VersionUpdateLogic(_session.Client.Storage, null!, Path.GetTempPath(), 10));
+        var logic = _session.UserActions;
         logic.AddHandler(new NoticeHandler(logic, _session.Settings));
         _session.Actions.OnMessageOfTheDayConfirmed += _session.Settings.AddOrUpdateConfirmedMessageOfTheDay;
         var motd = new MotdConsumable("127.0.0.1", "Welcome.");
@@ -154,6 +151,24 @@ public class SignInTests(ControllerFixture controller) : IClassFixture<Controlle
 
         await logic.ConsumeAsync(motd with { });
         Assert.Empty(_session.Actions.GetPendingConsumerActions());
+    }
+
+    [Fact]
+    public async Task ClientUpdate_FromTheAuthorization_AcceptedAndInstalled()
+    {
+        var logic = _session.UserActions;
+        logic.AddHandler(new UpdateClientHandler(logic));
+        await SubmitCredentialsAsync(_session.Start(_session.Provider<CredentialProvider>("local")), "alice", "alice-password");
+        Assert.True(await _session.RunAsync());
+        var authorization = _session.Client.Tokens.AuthorizationData!;
+        Assert.True(await _session.Updates.TriggerVersionUpdateAsync(authorization.ClientUpdateUrl!, authorization.ForceClientUpdate));
+
+        var prompt = Assert.Single(_session.Actions.GetPendingConsumerActions().OfType<NewClientUpdateAction>());
+        prompt.Respond();
+        await logic.ProcessAsync();
+        Assert.False(prompt.IsInformed);
+        Assert.EndsWith(Path.Combine("updates", "client-update.pkg") + "\n",
+            await File.ReadAllTextAsync(Path.Combine(_session.Data, "installed-updates.log")));
     }
 }
 
@@ -174,6 +189,9 @@ internal sealed class SignInSession
         _controller = controller;
         Actions.OnSendSamlLink += (link, _) => Links.Add(link);
         ProviderHandlers = new ProviderHandlerFactory(Client.Storage, Client.Certificates, "127.0.0.1", Actions.SendSamlLink);
+        Settings = new FileSettingsManager(Data);
+        Updates = new VersionUpdateLogic(Client.Storage, new UpdateInstaller(Data), Path.Combine(Data, "updates"), 10);
+        UserActions = new UserActionLifeCycleLogic(Actions, ProviderHandlers, Updates);
     }
 
     public ControllerClient Client { get; } = new();
@@ -182,7 +200,13 @@ internal sealed class SignInSession
 
     public AppSettings AppSettings { get; } = new(ClientType.Desktop, new Client.Logic.Components.Setup.Setup());
 
-    public MemorySettings Settings { get; } = new();
+    public string Data { get; } = Directory.CreateTempSubdirectory().FullName;
+
+    public FileSettingsManager Settings { get; }
+
+    public VersionUpdateLogic Updates { get; }
+
+    public UserActionLifeCycleLogic UserActions { get; }
 
     public ProviderHandlerFactory ProviderHandlers { get; }
 
@@ -248,29 +272,4 @@ internal sealed class SignInSession
         await ControllerFixture.SignInAtLinkAsync(Links[0], "alice", "alice-password");
         Assert.True(await RunAsync(logic));
     }
-}
-
-/// <summary>
-/// The user's settings in memory.
-/// </summary>
-internal sealed class MemorySettings : ISettingsManager
-{
-    private readonly Dictionary<string, string> _confirmedMessages = [];
-
-    public string Profile { get; set; } = "profile";
-    public IReadOnlyList<string> ProfilesControlledByAdminCollectives { get; set; } = [];
-    public bool AutoSaml { get; set; }
-    public bool NoIntroMessage { get; set; }
-    public bool AutoStart { get; set; }
-    public bool PinCaching { get; set; }
-    public bool IsService => false;
-    public bool IsWeb => false;
-    public TimeoutSettings TimeoutSettings { get; } = new(0);
-    public UiControllerSettingsContract UiControllerSettings { get; set; } = null!;
-
-    public void AddOrUpdateConfirmedMessageOfTheDay(string collective, string message) => _confirmedMessages[collective] = message;
-
-    public bool IsMessageOfTheDayConfirmed(string collective, string message) => _confirmedMessages.GetValueOrDefault(collective) == message;
-
-    public void Wipe() => _confirmedMessages.Clear();
 }
