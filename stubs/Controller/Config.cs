@@ -7,7 +7,8 @@ sealed class ControllerConfig
 {
     public string? ProfileName { get; init; }
     public int MinApiVersion { get; init; } = 1;
-    public int ClaimsTokenMinutes { get; init; } = 60;
+    public double ClaimsTokenMinutes { get; init; } = 60;
+    public string? TrustedNetworkCheckDnsSuffix { get; init; }
     public int VpnCertificateDays { get; init; } = 30;
     public int InactivityTimeoutMinutes { get; init; }
     public bool NetworkInactivityTimeoutEnabled { get; init; }

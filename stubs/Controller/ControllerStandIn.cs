@@ -176,7 +176,7 @@ public sealed class ControllerStandIn
                 helpUrl = _config.HelpUrl,
                 proxyAutoConfigUrl = (string?)null,
                 proxyAutoConfigPersist = false,
-                trustedNetworkCheckDnsSuffix = (string?)null,
+                trustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix,
                 ringfenceRules = Array.Empty<object>(),
                 clientUpdateUrl = _config.ClientUpdate is null ? null : $"{context.Request.Scheme}://{context.Request.Host}/client-update",
                 forceClientUpdate = false,
@@ -305,7 +305,7 @@ public sealed class ControllerStandIn
             "text/html", statusCode: query.ContainsKey("username") ? 401 : 200);
     }
 
-    static string Expires(int minutes) => DateTime.UtcNow.AddMinutes(minutes).ToString(IsoFormat, CultureInfo.InvariantCulture);
+    static string Expires(double minutes) => DateTime.UtcNow.AddMinutes(minutes).ToString(IsoFormat, CultureInfo.InvariantCulture);
 
     Session? Bearer(HttpContext context)
     {

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
 using Controller;
@@ -14,6 +15,7 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Resources;
 using Shared.Client.Vpn;
 using Shared.Cryptography;
+using Shared.Debug;
 using Vpnd;
 
 namespace Shared.Tests;
@@ -95,6 +97,48 @@ public sealed class SessionTests : IAsyncLifetime
         await service.RunUntilAsync(() => service.Sessions.CurrentSessionLogic?.Profile.Name == "First");
     }
 
+    [Fact]
+    public async Task ExpiringClaimsToken_RaisesTheRenewalAction_WhoseAnswerRenewsItWithoutDroppingSites()
+    {
+        var controller = await StartControllerAsync(ControllerFixture.FreePort(), config => config["claimsTokenMinutes"] = 0.25);
+        var service = CreateService();
+        await service.Setup.AddProfileFromUrlAsync(controller.ProfileUrl);
+        await service.SignInAsync("alice", "alice-password");
+        var expires = service.Status.SessionDetailsHandler.SessionDetails.ClaimsTokenExpires;
+
+        await service.RunUntilAsync(() => service.Action<TokenRenewalAction>() != null, delay: 200);
+        var renewal = service.Action<TokenRenewalAction>()!;
+        Assert.Equal("renewCredentials", renewal.Type);
+        renewal.Password = "alice-password";
+        renewal.Respond();
+        await service.RunUntilAsync(() => service.Action<TokenRenewalAction>() == null);
+        Assert.NotEqual(expires, service.Status.SessionDetailsHandler.SessionDetails.ClaimsTokenExpires);
+        Assert.Equal(ConnectionStatus.Connected, service.Status.ConnectionStatus);
+    }
+
+    [Fact]
+    public async Task TrustedDnsSuffix_SuspendsTheSession_AndTheLogPackageHoldsTheLog()
+    {
+        var controller = await StartControllerAsync(ControllerFixture.FreePort(), config => config["trustedNetworkCheckDnsSuffix"] = "corp.example");
+        var service = CreateService();
+        await File.WriteAllTextAsync(Path.Combine(service.Folder, "resolv.conf"), "search corp.example\n");
+        Log.LogFolder = service.Folder;
+        try
+        {
+            await service.Setup.AddProfileFromUrlAsync(controller.ProfileUrl);
+            await service.SignInAsync("alice", "alice-password", false);
+            await service.RunUntilAsync(() => service.Status.Suspended);
+            Assert.True(service.Status.SessionDetailsHandler.SessionDetails.SuspendedByPolicy);
+
+            using var package = ZipFile.OpenRead((await service.Status.SaveLogsAsync())!);
+            Assert.Equal(["app-shortcuts.json", "entitlements.json", Log.LogFileName], package.Entries.Select(entry => entry.Name).Order());
+        }
+        finally
+        {
+            Log.LogFolder = null;
+        }
+    }
+
     /// <summary>
     /// A controller stand-in with Site A only, its data beside the other controllers' so that they
     /// share their CA and signing key, and the VPN driver stand-in trusting them.
@@ -133,7 +177,7 @@ public sealed class SessionTests : IAsyncLifetime
         {
             var settings = new FileSettingsManager(Folder);
             var storage = new FileSecureStorage(Folder);
-            var systemInformation = new SystemInformation();
+            var systemInformation = new SystemInformation(Path.Combine(Folder, "resolv.conf"));
             var setup = new Client.Logic.Components.Setup.Setup();
             var appSettings = new AppSettings(ClientType.Desktop, setup);
             Sessions = new SessionCollection(setup);
@@ -157,26 +201,27 @@ public sealed class SessionTests : IAsyncLifetime
 
         public T? Action<T>() where T : class => Status.GetPendingConsumerActions().OfType<T>().FirstOrDefault();
 
-        public async Task RunUntilAsync(Func<bool> done, int secondsPerRound = 1)
+        public async Task RunUntilAsync(Func<bool> done, int secondsPerRound = 1, int delay = 50)
         {
             for (var round = 0; round < 200 && !done(); round++)
             {
                 _time += (TimePassed)secondsPerRound;
                 await Logic.ProcessAsync(_time);
-                await Task.Delay(50);
+                await Task.Delay(delay);
             }
 
             Assert.True(done());
         }
 
-        public async Task SignInAsync(string username, string password)
+        public async Task SignInAsync(string username, string password, bool connected = true)
         {
             await RunUntilAsync(() => Action<CredentialsLoginAction>() != null);
             var login = Action<CredentialsLoginAction>()!;
             login.Username = username;
             login.Password = new SecureBytes(Encoding.UTF8.GetBytes(password));
             await login.SubmitWithProcessingAsync();
-            await RunUntilAsync(() => Status.ConnectionStatus == ConnectionStatus.Connected);
+            await RunUntilAsync(() => Status.ConnectionStatus == (connected ? ConnectionStatus.Connected : ConnectionStatus.Connecting)
+                                      || !connected && Status.Suspended);
         }
     }
 }
