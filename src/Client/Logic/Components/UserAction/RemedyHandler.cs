@@ -76,9 +76,11 @@ public class RemedyHandler(UserActionLifeCycleLogic logic, ControllerApi control
             : IdentityProvider.CreateDefaultProviderFromContract(controllerApi.FetchIdentityProviderById(properties.ProviderId));
         Request(remedy.ActionIdentifier, remedy.GroupId, properties, () => provider switch
         {
-            CredentialProvider => new EnterPasswordCredentialsAction { RemedyProperties = properties },
-            CertificateProvider certificate => CreateCertificateAction(properties, certificate),
-            _ => new EnterPasswordExternalAction { RemedyProperties = properties, Name = provider.Name }
+            CredentialProvider => new EnterPasswordCredentialsAction
+                { Id = remedy.ActionIdentifier, Message = remedy.Message, GroupId = remedy.GroupId, RemedyProperties = properties },
+            CertificateProvider certificate => CreateCertificateAction(remedy, certificate),
+            _ => new EnterPasswordExternalAction
+                { Id = remedy.ActionIdentifier, Message = remedy.Message, GroupId = remedy.GroupId, RemedyProperties = properties, Name = provider.Name }
         }, provider);
         return Task.CompletedTask;
     }
@@ -222,7 +224,7 @@ public class RemedyHandler(UserActionLifeCycleLogic logic, ControllerApi control
     /// The certificate signs a fresh challenge of the provider: with the cached PIN when PINs are
     /// cached and one is, else with the PIN the user gives.
     /// </summary>
-    private IUserAction CreateCertificateAction(RemedyProperties properties, CertificateProvider provider)
+    private IUserAction CreateCertificateAction(RemedyEnterPassword remedy, CertificateProvider provider)
     {
         var certificate = (identityProvider as CertificateProvider)?.SecureCertificate
                           ?? certificateStore?.ListCertificates().Select(found => new SecureCertificate(certificateStore, found)).FirstOrDefault()
@@ -230,8 +232,16 @@ public class RemedyHandler(UserActionLifeCycleLogic logic, ControllerApi control
         SignedData Sign(string? pin) =>
             certificate.Sign(controllerApi.FetchIdentityProviderByName(provider.Name).Challenge ?? "", pin, appSettings.PinCaching);
         return appSettings.PinCaching && certificate.HasCachedPin
-            ? new EnterPasswordCertificateAction { RemedyProperties = properties, CreateSignedDataFunction = () => Sign(null) }
-            : new EnterPasswordCertificatePinAction { RemedyProperties = properties, CreateSignedDataFunction = pin => Sign(pin) };
+            ? new EnterPasswordCertificateAction
+            {
+                Id = remedy.ActionIdentifier, Message = remedy.Message, GroupId = remedy.GroupId,
+                RemedyProperties = remedy.RemedyProperties, CreateSignedDataFunction = () => Sign(null)
+            }
+            : new EnterPasswordCertificatePinAction
+            {
+                Id = remedy.ActionIdentifier, Message = remedy.Message, GroupId = remedy.GroupId,
+                RemedyProperties = remedy.RemedyProperties, CreateSignedDataFunction = pin => Sign(pin)
+            };
     }
 
     private Task ValidateOtpAsync(MfaAction mfa, RemedyProperties properties)

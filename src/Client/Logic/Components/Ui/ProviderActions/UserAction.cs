@@ -25,16 +25,16 @@ public abstract class UserAction : IUserAction
     public event OnDeactivateDelegate? OnDeactivate;
     public event OnCancelDelegate? OnCancel;
 
-    public string Id { get; }
+    public string Id { get; init; }
 
-    public string? Message { get; }
+    public string? Message { get; init; }
 
     public object? Data { get; }
 
     /// <summary>
     /// Actions of one group are alternatives; the user answers one of them.
     /// </summary>
-    public string? GroupId { get; }
+    public string? GroupId { get; init; }
 
     public bool Active { get; private set; }
 
