@@ -13,16 +13,10 @@ public class PlatformTools(string folder) : IPlatformTools
 
     public bool Pause { get; set; }
 
-    public bool CookiesCleared { get; private set; }
-
     public bool ShouldIBeRunning => true;
 
     public int UserSecondsIdle =>
         File.Exists(_idleSecondsPath) && int.TryParse(File.ReadAllText(_idleSecondsPath).Trim(), out var seconds) ? seconds : 0;
 
-    public void ClearCookies()
-    {
-        Log.Info("Browser cookies cleared.");
-        CookiesCleared = true;
-    }
+    public void ClearCookies() => Log.Info("Browser cookies cleared.");
 }
