@@ -186,8 +186,13 @@ public sealed class ControllerStandIn
         app.MapPost("/authentication/enter-password", (HttpContext context, EnterPasswordRequest request) =>
         {
             if (Bearer(context) is not { } s) return BadClaimsToken();
-            // A reason remedy names no provider; any reason given adds its claim.
-            return (request.ProviderId is null ? !string.IsNullOrWhiteSpace(request.Password) : request.Password == s.User.Password)
+            // A reason remedy names no provider; any reason given adds its claim. Otherwise the named
+            // provider checks the session user's proof as at sign-in: password, SAML response, ID
+            // token or the signature of its challenge.
+            var provider = _config.IdentityProviders.FirstOrDefault(p => Guid.TryParse(request.ProviderId, out var id) && p.Id == id);
+            return (request.ProviderId is null ? !string.IsNullOrWhiteSpace(request.Password)
+                    : CheckLogin(new LoginContract(provider?.Name, null, null, s.User.Username, request.Password, request.SamlResponse,
+                        request.IdToken, request.SignedData, null, null), out var user) is null && user.Username == s.User.Username)
                 ? Authenticated(s.User, ClaimsToken(s.User, Claims(s), request.ClaimSuffix))
                 : Fail(401, "Invalid password", "Password");
         });
@@ -427,6 +432,7 @@ sealed record OtpInitializeRequest(string? UserPassword, Guid ProviderId);
 
 sealed record OtpRequest(string ClaimSuffix, string? Otp, Guid ProviderId, string? State);
 
-sealed record EnterPasswordRequest(string ClaimSuffix, string? Password, string? ProviderId);
+sealed record EnterPasswordRequest(
+    string ClaimSuffix, string? Password, string? ProviderId, string? SamlResponse, string? IdToken, SignedDataContract? SignedData);
 
 sealed record CsrRequest(string? PublicKey);

@@ -89,11 +89,17 @@ public sealed class ServiceTests(ControllerFixture controller) : IDisposable
         await StateAsync(state => Prompt(state, "credentialsLogin") != null);
         await rpc.InvokeAsync<bool>("loginCredentials", "", "alice-password", true, false);
         await StateAsync(state => (string?)Prompt(state, "credentialsLogin")?["errorMessage"]?["message"] == new AuthenticationDisplayMessages().AuthenticationFailed);
+        Assert.True(await rpc.InvokeAsync<bool>("removeLoginError"));
+        await StateAsync(state => Prompt(state, "credentialsLogin") is { } prompt && prompt["errorMessage"] == null);
 
         await rpc.InvokeAsync<bool>("loginCredentials", "alice", "alice-password", true, false);
         await StateAsync(state => (string?)state["connectionStatus"] == "connected" && state["session"]!["sites"]!.AsArray()
             .Select(site => $"{site!["name"]} {site["connected"]} {site["allocatedIpv4"]}")
             .SequenceEqual(["Site A true 10.100.0.10", "Site B true 10.200.0.10"]));
+        var motd = (await StateAsync(state => Prompt(state, "displayMessage") != null && Prompt(state, "mfa") != null))["actions"]!
+            .AsArray().First(action => (string?)action!["type"] == "messageOfTheDay")!;
+        Assert.True(await rpc.InvokeAsync<bool>("activateUserAction", (string)motd["id"]!));
+        await StateAsync(state => (bool?)Prompt(state, "messageOfTheDay")?["active"] == true);
 
         await rpc.InvokeAsync("logout");
         await StateAsync(state => (string?)state["connectionStatus"] == "idle" && Prompt(state, "credentialsLogin") != null);

@@ -41,11 +41,17 @@ public sealed class SessionTests : IAsyncLifetime
     [Fact]
     public async Task Alice_SignsInSuspendsResumesAndLogsOut_ThenIsSignedOutWhenIdle()
     {
-        var controller = await StartControllerAsync(ControllerFixture.FreePort(), config => config["inactivityTimeoutMinutes"] = 1);
+        var controller = await StartControllerAsync(ControllerFixture.FreePort(), config =>
+        {
+            config["inactivityTimeoutMinutes"] = 1;
+            config["clientUpdate"] = Path.Combine(AppContext.BaseDirectory, "client-update.pkg");
+        });
         var service = CreateService();
         await service.Setup.AddProfileFromUrlAsync(controller.ProfileUrl);
         await service.SignInAsync("alice", "alice-password");
         Assert.Equal("Site A", Assert.Single(service.Status.SessionDetailsHandler.SessionDetails.Sites, site => site.Connected).Name);
+        // The update downloaded during sign-in waits for the session's user actions.
+        await service.RunUntilAsync(() => service.Action<NewClientUpdateAction>() != null);
 
         await service.Status.SuspendAsync();
         Assert.True(service.Status.Suspended);
@@ -57,6 +63,7 @@ public sealed class SessionTests : IAsyncLifetime
         Assert.Equal(new[] { "alice" }, controller.LoggedOut);
 
         await service.SignInAsync("alice", "alice-password");
+        Assert.Single(service.Status.GetPendingConsumerActions().OfType<PasswordExpirationAction>());
         await File.WriteAllTextAsync(Path.Combine(service.Folder, "idle-seconds"), "61");
         await service.RunUntilAsync(() => service.Action<CredentialsLoginAction>()?.ErrorMessage is { } error &&
                                           error.Message == I18NHelper.Localize("Warning.SignOutAfterIdle"));

@@ -271,5 +271,6 @@ internal sealed class SignInSession
         Assert.True(prompt.LoginInProgress);
         await ControllerFixture.SignInAtLinkAsync(Links[0], "alice", "alice-password");
         Assert.True(await RunAsync(logic));
+        Assert.Null(Pending<ExternalLoginAction>());
     }
 }

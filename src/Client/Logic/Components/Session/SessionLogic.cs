@@ -496,6 +496,13 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         _statusProvider.SendCurrentState();
 
+        // Once it exists, the lifecycle logic takes the result itself; until then it waits with the
+        // other early consumables.
+        if (_userActionLifeCycleLogic == null)
+        {
+            _loginData.Consumables.Add(new UpdateClientConsumable(updateResult));
+        }
+
         return Task.CompletedTask;
     }
 
@@ -893,6 +900,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 await _userActionLifeCycleLogic
                     .ConsumeAsync(_loginData.Consumables)
                     .ConfigureAwait(false);
+                _loginData.Consumables.Clear();
                 _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider,
                     _userActionLifeCycleLogic, _siteStatusProvider);
                 // Losing every site and a controller-reported failover both go through the same

@@ -136,10 +136,16 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
     }
 
     /// <summary>
-    /// Shows the prompt (again); with retry the login logic tries the same input again later.
+    /// Shows the prompt (again); with retry the login logic tries the same input again later. A
+    /// handler whose sign-in has finished shows it no more.
     /// </summary>
     protected async Task RequestNewInputAsync(T action, bool retry = false)
     {
+        if (State != null)
+        {
+            return;
+        }
+
         RetryPending = retry;
         if (!retry)
         {

@@ -29,6 +29,16 @@ internal static class Answers
     }
 
     /// <summary>
+    /// Changes the pending action of that id and type and sends the state that shows the change.
+    /// </summary>
+    public static EmpowerJsonRpcResult Change<T>(StatusProvider statusProvider, string? id, Action<T> change) where T : class =>
+        With<T>(statusProvider, id, action =>
+        {
+            change(action);
+            statusProvider.SendCurrentState();
+        });
+
+    /// <summary>
     /// Sets the answer on the pending action of that id and type and hands it back to its handler.
     /// </summary>
     public static EmpowerJsonRpcResult Respond<T>(StatusProvider statusProvider, string? id, Action<T>? answer = null)

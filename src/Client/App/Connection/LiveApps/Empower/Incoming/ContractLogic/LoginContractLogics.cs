@@ -20,6 +20,7 @@ public class RemoveLoginErrorContractLogic(RespondGenericContract contract) : Em
         StatusProvider statusProvider, IActionCenterSession actionCenter)
     {
         loginAction?.RemoveErrorMessage();
+        statusProvider.SendCurrentState();
         return EmpowerJsonRpcResult.CreateResult(loginAction != null);
     }
 }

@@ -41,14 +41,14 @@ public class ActivateActionContractLogic(UserActionContract contract) : EmpowerC
 {
     protected override EmpowerJsonRpcResult Process(UserActionContract contract, ILoginAction loginAction,
         StatusProvider statusProvider, IActionCenterSession actionCenter) =>
-        Answers.With<UserAction>(statusProvider, contract.Id, action => action.Activate());
+        Answers.Change<UserAction>(statusProvider, contract.Id, action => action.Activate());
 }
 
 public class DeactivateActionContractLogic(UserActionContract contract) : EmpowerContractLogic<UserActionContract>(contract)
 {
     protected override EmpowerJsonRpcResult Process(UserActionContract contract, ILoginAction loginAction,
         StatusProvider statusProvider, IActionCenterSession actionCenter) =>
-        Answers.With<UserAction>(statusProvider, contract.Id, action => action.Deactivate());
+        Answers.Change<UserAction>(statusProvider, contract.Id, action => action.Deactivate());
 }
 
 /// <summary>
@@ -58,7 +58,7 @@ public class RespondUserActionBackLogic(RespondGenericContract contract) : Empow
 {
     protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction loginAction,
         StatusProvider statusProvider, IActionCenterSession actionCenter) =>
-        Answers.With<UserAction>(statusProvider, contract.Id, action => action.Deactivate());
+        Answers.Change<UserAction>(statusProvider, contract.Id, action => action.Deactivate());
 }
 
 public class RespondReasonContractLogic(RespondReasonContract contract) : EmpowerContractLogic<RespondReasonContract>(contract)
