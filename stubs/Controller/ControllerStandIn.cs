@@ -189,9 +189,8 @@ public sealed class ControllerStandIn
             // A reason remedy names no provider; any reason given adds its claim. Otherwise the named
             // provider checks the session user's proof as at sign-in: password, SAML response, ID
             // token or the signature of its challenge.
-            var provider = _config.IdentityProviders.FirstOrDefault(p => Guid.TryParse(request.ProviderId, out var id) && p.Id == id);
             return (request.ProviderId is null ? !string.IsNullOrWhiteSpace(request.Password)
-                    : CheckLogin(new LoginContract(provider?.Name, null, null, s.User.Username, request.Password, request.SamlResponse,
+                    : CheckLogin(new LoginContract(ProviderById(request.ProviderId)?.Name, null, null, s.User.Username, request.Password, request.SamlResponse,
                         request.IdToken, request.SignedData, null, null), out var user) is null && user.Username == s.User.Username)
                 ? Authenticated(s.User, ClaimsToken(s.User, Claims(s), request.ClaimSuffix))
                 : Fail(401, "Invalid password", "Password");
@@ -219,7 +218,7 @@ public sealed class ControllerStandIn
             ProviderDetails(request, Provider(name)));
 
         app.MapGet("/identity-providers/by-id/{id}", (HttpRequest request, string id) =>
-            ProviderDetails(request, _config.IdentityProviders.FirstOrDefault(p => Guid.TryParse(id, out var guid) && p.Id == guid)));
+            ProviderDetails(request, ProviderById(id)));
 
         app.MapGet("/device-scripts/download", (HttpContext context, string[] name) => Bearer(context) is null
             ? BadClaimsToken()
@@ -249,6 +248,8 @@ public sealed class ControllerStandIn
     }
 
     IdentityProviderConfig? Provider(string? name) => _config.IdentityProviders.FirstOrDefault(p => p.Name == name);
+
+    IdentityProviderConfig? ProviderById(string? id) => _config.IdentityProviders.FirstOrDefault(p => Guid.TryParse(id, out var guid) && p.Id == guid);
 
     IResult? CheckLogin(LoginContract login, out UserConfig user)
     {
