@@ -91,9 +91,13 @@ public sealed class SessionTests : IAsyncLifetime
         Assert.Equal(new[] { "First", "Second" }, group.Select(profile => profile.Name));
         Assert.Single(group.Select(profile => profile.Grouping).Distinct());
 
+        var signedIn = service.Sessions.CurrentSessionLogic!;
         await first.App.StopAsync();
         await service.Setup.SetProfileAsync("First");
         await service.RunUntilAsync(() => service.Sessions.CurrentSessionLogic?.Profile.Name == "Second");
+        // The signed-in session ended with its apps and user actions.
+        Assert.Null(signedIn.ActionCenter.AppShortcutStore);
+        Assert.Empty(signedIn.ActionCenter.GetPendingConsumerActions());
         Assert.True(service.Status.IsSessionFallback());
 
         await StartControllerAsync(firstPort, Configure);

@@ -178,6 +178,20 @@ public sealed class VpnDriverTests(ControllerFixture controller) : IDisposable
     }
 
     [Fact]
+    public async Task ControlChannelRequest_UnansweredByTheGateway_IsCancelledAtTheTimeout()
+    {
+        var (clientSide, gatewaySide) = Nerdbank.Streams.FullDuplexStream.CreatePair();
+        using var gateway = CommunicationHelper.CreateJsonRpc(gatewaySide, new SilentGateway());
+        gateway.StartListening();
+        using var rpc = CommunicationHelper.CreateJsonRpc(clientSide, new object());
+        var channel = new ControlChannelClient(rpc, 1, "Site A");
+        rpc.StartListening();
+
+        var result = await channel.BeginUpdateTokens(null!, null!, null!).Completion.WaitAsync(TimeSpan.FromSeconds(45));
+        Assert.False(result.Result);
+    }
+
+    [Fact]
     public async Task SiteCondition_WithoutItsClaim_SendsTheConfiguredRemedy()
     {
         StartVpnd();
@@ -239,6 +253,19 @@ public sealed class VpnDriverTests(ControllerFixture controller) : IDisposable
         Assert.Empty(site.ExcludedRoutes);
         Assert.Equal("10.200.0.10", site.AllocatedIpv4);
         Assert.Equal("none", site.SpaConfigWithMode.Mode);
+    }
+
+    /// <summary>
+    /// A gateway that answers a request only when it is cancelled.
+    /// </summary>
+    private sealed class SilentGateway
+    {
+        [StreamJsonRpc.JsonRpcMethod("update-tokens", UseSingleObjectParameterDeserialization = true)]
+        public async Task<bool> UpdateTokensAsync(System.Text.Json.JsonElement contract, CancellationToken cancellation)
+        {
+            await Task.Delay(Timeout.Infinite, cancellation);
+            return true;
+        }
     }
 
     /// <summary>

@@ -136,12 +136,12 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
             var handler = new ControlChannelRequestHandler(_debugName);
 
-            using var cancellationTokenSource = CommunicationHelper.GetTimeoutTokenSource();
-            // The timeout source is disposed when this method returns, while the call may still be
-            // running; the continuation never reads the token.
+            // The timeout source lives until the call completes, so the timeout can cancel it.
+            var cancellationTokenSource = CommunicationHelper.GetTimeoutTokenSource();
             _rpc.InvokeWithParameterObjectAsync<T>(method, data, cancellationTokenSource.Token)
                 .ContinueWith(task =>
                 {
+                    cancellationTokenSource.Dispose();
                     Log.Debug(_debugName.CreateCallerLog($"Request '{method}' completed."));
 
                     if (task.IsFaulted)

@@ -221,6 +221,13 @@ public class SessionLogic : IStateLogic, ISessionLogic
             await _sitesLogic.DisposeAsync().ConfigureAwait(false);
         }
 
+        if (_userActionLifeCycleLogic != null)
+        {
+            await _userActionLifeCycleLogic.DisposeAsync().ConfigureAwait(false);
+        }
+
+        _clientAppLogic?.Dispose();
+        _deviceNetworkLogic?.Dispose();
         _siteStatusProvider?.Dispose();
         _vpnDriverLogic?.Dispose();
         _controllerLoginApi.Dispose();
@@ -257,11 +264,10 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
     public void Resume()
     {
-        // Resume always reports Connecting, even before the site status provider exists.
-        // _controllerLogic is used here without a null check, so it must already be created by
-        // LoggedInState.
+        // Resume always reports Connecting, even before the site status provider exists. The
+        // controller logic exists only in LoggedInState.
         _internalState.ConnectionStatus = ConnectionStatus.Connecting;
-        _controllerLogic.ResetDeviceClaimUpdateTimer();
+        _controllerLogic?.ResetDeviceClaimUpdateTimer();
         SessionDetailsHandler.Resume();
         if (_siteStatusProvider == null)
         {
@@ -460,7 +466,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
     private void HandleDeviceClaimsNeedUpdate()
     {
-        _controllerLogic.ResetDeviceClaimUpdateTimer();
+        _controllerLogic?.ResetDeviceClaimUpdateTimer();
         // A device claims change invalidates the entitlement tokens right away, because they carry
         // claims that are now stale.
         _tokenProvider.EntitlementTokensValidity = TokenValidity.Expired;
@@ -478,8 +484,8 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
     private void HandleIpAddressChange()
     {
-        _controllerLogic.ResetRetryTimer();
-        _controllerLogic.ResetDeviceClaimUpdateTimer();
+        _controllerLogic?.ResetRetryTimer();
+        _controllerLogic?.ResetDeviceClaimUpdateTimer();
         // An IP change marks tokens as Expiring rather than Expired, so they are refreshed without
         // being treated as invalid.
         _tokenProvider.EntitlementTokensValidity = TokenValidity.Expiring;
@@ -524,9 +530,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     {
         if (!succeeded)
         {
-            // This assumes a lifecycle logic exists. A failed shortcut launch before login would
-            // dereference null.
-            await _userActionLifeCycleLogic.ConsumeAsync(new UnsupportedShortcutConsumable(source)).ConfigureAwait(false);
+            await AddConsumableAsync(new UnsupportedShortcutConsumable(source)).ConfigureAwait(false);
         }
     }
 
@@ -928,6 +932,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         switch (internalState)
         {
             case LoggingInState:
+                await _loginLogic.DisposeAsync().ConfigureAwait(false);
                 _loginLogic = null;
                 break;
             case LoggedInState:

@@ -113,6 +113,7 @@ public class UpdateClientHandler : UserActionLifeCycleHandler
         // state even if starting takes time.
         _updateClientAction.IsInformed = false;
         _updateClientAction.IsDownloading = false;
+        _updateClientAction.ErrorMessage = null;
         Logic.RequestNewInput(_updateClientAction);
 
         Log.Info("Trigger version update");

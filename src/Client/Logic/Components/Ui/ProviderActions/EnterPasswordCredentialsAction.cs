@@ -8,12 +8,9 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
         public string? Password { get; set; }
 
-        /// <summary>
-        /// The password appears in plain text in this string, so avoid logging it.
-        /// </summary>
         public override string ToString()
         {
-            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password}";
+            return $"RemedyProperties: {RemedyProperties}, Message: {Message}";
         }
 
         public override string Type => "enterPasswordCredentials";
