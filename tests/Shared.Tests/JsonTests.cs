@@ -55,6 +55,11 @@ public class JsonTests
         var value = new DateTime(2024, 1, 2, 3, 4, 5, 678, DateTimeKind.Utc);
         Assert.Equal("\"2024-01-02T03:04:05Z\"", JsonSerializer.Serialize(value, options));
         Assert.Equal(value, JsonSerializer.Deserialize<DateTime>("\"2024-01-02T03:04:05.6780000Z\"", options).ToUniversalTime());
+        Assert.Equal(value.AddMilliseconds(-678), JsonSerializer.Deserialize<DateTime>(JsonSerializer.Serialize(value, options), options));
+
+        var local = value.ToLocalTime();
+        Assert.Equal($"{local:yyyy-MM-ddTHH:mm:sszzz}", JsonSerializer.Deserialize<string>(JsonSerializer.Serialize(local, options)));
+        Assert.Equal("\"2024-01-02T03:04:05\"", JsonSerializer.Serialize(DateTime.SpecifyKind(value, DateTimeKind.Unspecified), options));
     }
 
     [Fact]

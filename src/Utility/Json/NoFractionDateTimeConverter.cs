@@ -7,7 +7,8 @@ using System.Text.Json.Serialization;
 namespace Shared.Utility.Json;
 
 /// <summary>
-/// Writes UTC-style timestamps without fractional seconds, but reads any round-trip 'O' string.
+/// Writes round-trip 'O' timestamps without fractional seconds, and reads them with or without the
+/// fraction.
 /// </summary>
 public class NoFractionDateTimeConverter : JsonConverter<DateTime>
 {
@@ -18,7 +19,7 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
             throw new FormatException();
         }
 
-        if (Utf8Parser.TryParse(reader.ValueSpan, out DateTime value, out _, 'O'))
+        if (reader.TryGetDateTime(out var value))
         {
             return value;
         }
@@ -28,22 +29,20 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
 
     public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
     {
-        // The 'O' format of a DateTime with Kind Utc is 28 bytes, for example
-        // 2024-01-02T03:04:05.1234567Z.
-        var buffer = new byte[28];
-        var formatted = Utf8Formatter.TryFormat(value, buffer, out _, new StandardFormat('O'));
+        // The 'O' format is at most 33 bytes: 27 up to the seven fraction digits, then 'Z' (Kind
+        // Utc), an offset such as +01:00 (Kind Local) or nothing (Kind Unspecified).
+        var buffer = new byte[33];
+        var formatted = Utf8Formatter.TryFormat(value, buffer, out var written, new StandardFormat('O'));
         if (!formatted)
         {
             throw new FormatException();
         }
 
-        var buffer2 = new byte[20];
-        // Keeps the first 19 bytes and the final 'Z' and drops the seven fraction digits, giving
-        // 2024-01-02T03:04:05Z.
+        var buffer2 = new byte[written - 8];
+        // Keeps the first 19 bytes and the zone after the fraction and drops the point and the
+        // seven fraction digits, giving 2024-01-02T03:04:05Z.
         Buffer.BlockCopy(buffer, 0, buffer2, 0, 19);
-        // This assumes the last byte of the buffer is the zone marker, so it only holds for values
-        // formatted to exactly 28 bytes.
-        Buffer.BlockCopy(buffer, buffer.Length - 1, buffer2, buffer2.Length - 1, 1);
+        Buffer.BlockCopy(buffer, 27, buffer2, 19, written - 27);
         writer.WriteStringValue(buffer2);
     }
 }
