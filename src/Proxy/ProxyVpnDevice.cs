@@ -92,12 +92,12 @@ public class ProxyVpnDevice : IVpnDevice
             var bypassList = _currentOsProxyConfig.ProxyOverride.Split(';');
             foreach (var bypassHosts in bypassList)
             {
-                // "<local>" is skipped; every other entry in the semicolon list is passed as a
-                // pattern for hosts that bypass any proxy.
+                // "<local>" is skipped; every other entry in the semicolon list is a wildcard
+                // pattern, converted to an anchored regular expression for hosts that bypass any proxy.
                 if (bypassHosts != "<local>")
                 {
                     Log.Info($"Not using any proxy for hostnames or IPs matching: {bypassHosts}");
-                    SdpProxyWrapper.sdp_proxy_add_noproxy_regexp(_proxyPtr, bypassHosts);
+                    SdpProxyWrapper.sdp_proxy_add_noproxy_regexp(_proxyPtr, "^" + Regex.Escape(bypassHosts).Replace("\\*", ".*").Replace("\\?", ".") + "$");
                 }
             }
         }
@@ -281,14 +281,19 @@ public class ProxyVpnDevice : IVpnDevice
         }
 
         // An identical redeploy is skipped, first by raw JSON and credentials, then by comparing
-        // the parsed deployment.
+        // the parsed deployment; an unchanged deployment still stores new credentials for reconnects.
         if (_vpnDeployment != null && deploymentJson == _jsonDeployment && p12 == _p12 && ca == _ca)
         {
             return;
         }
 
         var deployment = Serializer.ToObject<VpnDeployment>(deploymentJson);
-        if (deployment.Equals(_vpnDeployment)) return;
+        if (deployment.Equals(_vpnDeployment))
+        {
+            _p12 = p12;
+            _ca = ca;
+            return;
+        }
 
         lock (_redeployLock)
         {
@@ -321,7 +326,7 @@ public class ProxyVpnDevice : IVpnDevice
         var succeed = false;
         // Throws if no deployment is active or if the site is not yet registered in
         // _vpnProxySites.
-        lock (_vpnDeployment.Sites)
+        lock (_vpnProxySites)
         {
             VpnProxySite vpnProxySite = _vpnProxySites[contract.SiteId];
             Log.Debug($"SendToServer / {vpnProxySite.Name} : {sanitizedJson}");
@@ -396,7 +401,7 @@ public class ProxyVpnDevice : IVpnDevice
             _ip6 = null;
 
             // Tunnel down all sites
-            lock (deployment?.Sites)
+            lock (_vpnProxySites)
             {
                 Log.Debug("Sites Logout");
                 foreach (var site in deployment?.Sites ?? new())
@@ -422,7 +427,10 @@ public class ProxyVpnDevice : IVpnDevice
             lock (_sites)
             {
                 _sites.Statuses.Clear();
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    _vpnProxySites.Clear();
+                }
             }
 
             // If policy asks for its PAC URL to persist, it stays set on the OS after logout;
@@ -489,10 +497,17 @@ public class ProxyVpnDevice : IVpnDevice
         _keepConnecting = true;
 
         // A redeploy resets the native proxy once before sites are added again, so the old
-        // gateways, routes and DNS entries are dropped.
-        if (_vpnProxySites.Count > 0)
+        // gateways, routes and DNS entries are dropped, also after a logout; as in Logout, each old
+        // site gets half a second before its tunnel is closed.
+        lock (_vpnProxySites)
         {
             SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+            foreach (VpnProxySite oldSite in _vpnProxySites.Values)
+            {
+                Thread.Sleep(500);
+                oldSite.Logout();
+                oldSite.CloseTunnel(false);
+            }
             _vpnProxySites.Clear();
         }
 
@@ -568,17 +583,24 @@ public class ProxyVpnDevice : IVpnDevice
                 {
                     int dots = 0;
                     int cur = prefixLen;
-                    // If the name has fewer than four dots after the prefix, IndexOf returns -1,
-                    // cur becomes -1, and Substring(cur + 1) then takes the whole string while the
-                    // second Substring gets a negative length.
+                    // If the name has fewer than four dots after the prefix, IndexOf returns -1 and
+                    // cur becomes -1; such an entry is skipped as invalid, as in the IPv6 branch.
                     while (dots < 4 && ((cur = domain.IndexOf('.', cur + 1)) != -1))
                     {
                         dots++;
                     }
 
-                    dom = domain.Substring(cur + 1);
-                    serverIp = domain.Substring(prefixLen, cur - prefixLen);
-                    dnsRewriterDomains.Add(domain);
+                    if (cur != -1)
+                    {
+                        dom = domain.Substring(cur + 1);
+                        serverIp = domain.Substring(prefixLen, cur - prefixLen);
+                        dnsRewriterDomains.Add(domain);
+                    }
+                    else
+                    {
+                        dom = String.Empty;
+                        Log.Warn($"Invalid DNS Search Domain: {domain}");
+                    }
                 }
                 else // This is an ipv6      
                 {
@@ -659,8 +681,8 @@ public class ProxyVpnDevice : IVpnDevice
 
             Log.Debug("Pac File Content " + newEnforcePacScript);
 
-            // The enforced PAC script is only pushed to the native proxy when it has changed; it
-            // is cleared when the policy has no URL.
+            // The enforced PAC script is only pushed to the native proxy when it has changed; when
+            // the policy has no URL, the native proxy is given back the PAC script found at start.
             if (_enforcePacScript != newEnforcePacScript)
             {
                 SdpProxyWrapper.sdp_proxy_update_current_pac_script(_proxyPtr, newEnforcePacScript);
@@ -669,6 +691,11 @@ public class ProxyVpnDevice : IVpnDevice
         }
         else
         {
+            if (_enforcePacScript != String.Empty)
+            {
+                SdpProxyWrapper.sdp_proxy_update_current_pac_script(_proxyPtr, _currentPacScript);
+            }
+
             _enforcePacScript = String.Empty;
         }
     }

@@ -496,7 +496,7 @@ public class VpnProxySite
 
             case VpnSubTypeFragment:
                 // Big one, how are you going to fit into 64k
-                if (length <= CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE)
+                if (length <= CTRL_FRAGMENT_HDR_SIZE)
                 {
                     Log.Debug(_debugName.CreateCallerLog("Too short fragment"));
                     fragmentPacketPos = 0;
@@ -504,7 +504,7 @@ public class VpnProxySite
                     break;
                 }
                 var currentFragmentTotalLength = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                var currentFragmentLength = (uint)(length - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                var currentFragmentLength = (uint)(length - CTRL_FRAGMENT_HDR_SIZE);
                 if (fragmentPacketPos == 0)
                 {
                     fragmentSubtype = packet[CTRL_MSG_HDR_SIZE];
