@@ -163,7 +163,7 @@ public class ProxyVpnDevice : IVpnDevice
             if (!obj.IsRedeploying && siteObj != null)
             {
                 Log.Info($"Vpn Site '{siteObj.Name}' closed. Reconnecting.");
-                obj.SetSiteStatus(siteObj.Name, String.Empty, String.Empty, string.Empty, VpnSiteStatus.Down, VpnErrorCode.None);
+                obj.SetSiteStatus(siteObj.Name, string.Empty, string.Empty, string.Empty, VpnSiteStatus.Down, VpnErrorCode.None);
                 obj.ReconnectSite(siteObj);
             }
         }
@@ -262,11 +262,9 @@ public class ProxyVpnDevice : IVpnDevice
         lock (_sites)
         {
             var siteStatuses = SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, vpnErrorCode, natMode);
-            foreach (var (key, value) in siteStatuses)
+            foreach (var (siteName, siteStatus) in siteStatuses)
             {
-                var siteName = key;
-                var statusResult =  value;
-                _sites.Statuses[siteName] = statusResult;
+                _sites.Statuses[siteName] = siteStatus;
             }
             OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
         }
@@ -339,7 +337,7 @@ public class ProxyVpnDevice : IVpnDevice
         }
     }
 
-    public void SendTo(string site, String msg)
+    public void SendTo(string site, string msg)
     {
         Log.Debug("SendTo reply " + msg);
         var contractMessage = Serializer.ToObject<System.Text.Json.Nodes.JsonNode>(msg);
@@ -542,20 +540,20 @@ public class ProxyVpnDevice : IVpnDevice
         // Blocks until at least one site has finished ConnectSite and registered; with no
         // reachable site this loop never ends, so Redeploy does not return until a connection
         // succeeds or a site is added to _vpnProxySites.
-        Boolean waitSddProxyRunning = true;
+        Boolean waitSdpProxyRunning = true;
         do
         {
             lock (_vpnProxySites)
             {
-                waitSddProxyRunning = _vpnProxySites.Count == 0;
+                waitSdpProxyRunning = _vpnProxySites.Count == 0;
             }
 
             Thread.Sleep(500);
-        } while (waitSddProxyRunning);
+        } while (waitSdpProxyRunning);
 
         Boolean dnsRewriterNeeded = false;
         Boolean searchDomainAdded = false;
-        List<String> appliedDnsServers = new List<string>();
+        List<string> appliedDnsServers = new List<string>();
         List<String> dnsRewriterDomains = new List<String>();
 
         foreach (string dnsServerIp in _vpnDeployment.DnsServers ?? new List<string>())
@@ -604,11 +602,11 @@ public class ProxyVpnDevice : IVpnDevice
                 }
                 else // This is an ipv6      
                 {
-                    int colon = domain.IndexOf('.', prefixLen);
-                    if (colon != -1)
+                    int dot = domain.IndexOf('.', prefixLen);
+                    if (dot != -1)
                     {
-                        dom = domain.Substring(colon + 1);
-                        serverIp = domain.Substring(prefixLen, colon - prefixLen);
+                        dom = domain.Substring(dot + 1);
+                        serverIp = domain.Substring(prefixLen, dot - prefixLen);
                         dnsRewriterDomains.Add(domain);
                     }
                     else
@@ -652,7 +650,7 @@ public class ProxyVpnDevice : IVpnDevice
         }
 
         // EDGE-108680 we need to make sure we have a dns server as a fallback for domain requests regardless if any is specified.
-        if (appliedDnsServers.Count == 0 & searchDomainAdded && _ip4 != null)
+        if (appliedDnsServers.Count == 0 && searchDomainAdded && _ip4 != null)
         {
             Log.Info($"No default DNS Server configured. Using fallback DNS Server: {_dnsPolicyFallbackServer}");
             SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, _dnsPolicyFallbackServer);
@@ -818,7 +816,7 @@ public class ProxyVpnDevice : IVpnDevice
 
                     if (failures <= 5)
                     {
-                        Log.Warn($"SSL Error ({err}) while connecting with site. Certificate errors can be caused by expired certificates, clock skew or network issues. Retrying connection. Attempt {failures}/{5}");
+                        Log.Warn($"SSL Error ({err}) while connecting with site. Certificate errors can be caused by expired certificates, clock skew or network issues. Retrying connection. Attempt {failures}/5");
                         if (!SleepWithCancellation(5000)) return;
                     }
                     else
@@ -839,39 +837,39 @@ public class ProxyVpnDevice : IVpnDevice
     /// <summary>
     /// The route must contain '/'; without it parts[1] throws.
     /// </summary>
-    public void AddSiteRoute(long siteId, String routeIp4)
+    public void AddSiteRoute(long siteId, String route)
     {
         if (_proxyPtr == IntPtr.Zero) return;
-        String[] parts = routeIp4.Split('/');
+        String[] parts = route.Split('/');
 
-        Log.Debug($"Adding route {routeIp4} through site {siteId}");
+        Log.Debug($"Adding route {route} through site {siteId}");
         SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, parts[0], parts[1], siteId);
     }
 
-    public void AddSiteExcludedRoute(long siteId, String routeIp4)
+    public void AddSiteExcludedRoute(long siteId, String route)
     {
         if (_proxyPtr == IntPtr.Zero) return;
-        String[] parts = routeIp4.Split('/');
+        String[] parts = route.Split('/');
 
-        Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+        Log.Debug($"Adding Excluded route {route} through site {siteId}");
         SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, parts[0], parts[1], siteId);
     }
 
-    public void RemoveSiteRoute(long siteId, String routeIp4)
+    public void RemoveSiteRoute(long siteId, String route)
     {
         if (_proxyPtr == IntPtr.Zero) return;
-        String[] parts = routeIp4.Split('/');
+        String[] parts = route.Split('/');
 
-        Log.Debug($"Removing route {routeIp4} from site {siteId}");
+        Log.Debug($"Removing route {route} from site {siteId}");
         SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, parts[0], parts[1], siteId);
     }
 
-    public void RemoveSiteExcludedRoute(long siteId, String routeIp4)
+    public void RemoveSiteExcludedRoute(long siteId, String route)
     {
         if (_proxyPtr == IntPtr.Zero) return;
-        String[] parts = routeIp4.Split('/');
+        String[] parts = route.Split('/');
 
-        Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+        Log.Debug($"Removing Excluded route {route} from site {siteId}");
         SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, parts[0], parts[1], siteId);
     }
 

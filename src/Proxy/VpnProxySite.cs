@@ -158,9 +158,9 @@ public class VpnProxySite
             }
             catch (AggregateException e)
             {
-                e.Handle(e => {
-                    if (e is SocketException) {
-                        SslWrapper.shim_log_device($"lookup of {host} failed: {e.Message}");
+                e.Handle(inner => {
+                    if (inner is SocketException) {
+                        SslWrapper.shim_log_device($"lookup of {host} failed: {inner.Message}");
                         return true;
                     }
                     return false;
@@ -179,13 +179,13 @@ public class VpnProxySite
 
     private VpnGateway PickGateway()
     {
-        uint ub = Gateways.Min(gw => gw.AppsUnhealthy);
+        uint minAppsUnhealthy = Gateways.Min(gw => gw.AppsUnhealthy);
         int weightsum = 0;
 
         foreach (var gw in Gateways)
         {
             if (DateTime.Now.Subtract(gw.DeadAt).TotalSeconds < 30) continue;
-            if (gw.AppsUnhealthy > ub) continue;
+            if (gw.AppsUnhealthy > minAppsUnhealthy) continue;
             weightsum += gw.Weight;
         }
 
@@ -197,7 +197,7 @@ public class VpnProxySite
             foreach (var gw in Gateways)
             {
                 if (DateTime.Now.Subtract(gw.DeadAt).TotalSeconds < 30) continue;
-                if (gw.AppsUnhealthy > ub) continue;
+                if (gw.AppsUnhealthy > minAppsUnhealthy) continue;
                 weightsum += gw.Weight;
                 if (weightsum > which) return gw;
             }
@@ -211,7 +211,7 @@ public class VpnProxySite
         }
 
         // As a last resort, try first gw we can find, and that is healthy the longest.
-        if (ub == 0)
+        if (minAppsUnhealthy == 0)
             return Gateways.Aggregate((VpnGateway) null, (best, next) => best == null || best.DeadAt > next.DeadAt ? next : best, best => best);
 
         // Final resort is, take the gateway with the least unhealthy apps.
@@ -379,14 +379,14 @@ public class VpnProxySite
                 else if (compression == ZlibCompression)
                 {
                     Log.Debug(_debugName.CreateCallerLog("Got compressed SendTo"));
-                    var buf2 = new byte[length * 64];
-                    length = SslWrapper.shim_unpack(compression, controlMessage, controlOffset, length, buf2, buf2.Length);
+                    var unpacked = new byte[length * 64];
+                    length = SslWrapper.shim_unpack(compression, controlMessage, controlOffset, length, unpacked, unpacked.Length);
                     if (length < 0)
                     {
                         Log.Debug(_debugName.CreateCallerLog("Failed to unpack SendTo"));
                         break;
                     }
-                    controlMessage = buf2;
+                    controlMessage = unpacked;
                     controlOffset = 0;
                 }
                 else
@@ -406,7 +406,7 @@ public class VpnProxySite
                 byte compressionRoute = length > 0 ? packet[CTRL_MSG_HDR_SIZE] : Uncompressed;
                 Log.Debug(_debugName.CreateCallerLog($"Compression '{compressionRoute}'"));
                 var routesTable = packet;
-                var routesOffset = CTRL_MSG_HDR_SIZE + 1;
+                var routesOffset = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
                 var routesLength = length > 0 ? length - 1 : 0;
 
                 if (compressionRoute == Uncompressed)
@@ -416,14 +416,14 @@ public class VpnProxySite
                 else if (compressionRoute == ZlibCompression)
                 {
                     Log.Debug(_debugName.CreateCallerLog("Got compressed routes"));
-                    var buf2 = new byte[routesLength * 64];
-                    routesLength = SslWrapper.shim_unpack(compressionRoute, routesTable, routesOffset, routesLength, buf2, buf2.Length);
+                    var unpacked = new byte[routesLength * 64];
+                    routesLength = SslWrapper.shim_unpack(compressionRoute, routesTable, routesOffset, routesLength, unpacked, unpacked.Length);
                     if (routesLength < 0)
                     {
                         Log.Debug(_debugName.CreateCallerLog("Failed to unpack routes"));
                         break;
                     }
-                    routesTable = buf2;
+                    routesTable = unpacked;
                     routesOffset = 0;
                 }
                 else
@@ -433,49 +433,49 @@ public class VpnProxySite
                 }
 
                 var resultRoutes = new List<string>();
-                int offset = routesOffset + routesLength;
-                while (routesOffset < offset)
+                int routesEnd = routesOffset + routesLength;
+                while (routesOffset < routesEnd)
                 {
-                    if (routesOffset + 2 > offset)
+                    if (routesOffset + 2 > routesEnd)
                     {
-                        Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {routesOffset}/{offset}"));
+                        Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {routesOffset}/{routesEnd}"));
                         break;
                     }
 
                     byte type = routesTable[routesOffset];
-                    int rwpl = routesTable[routesOffset + 1];
+                    int prefixLength = routesTable[routesOffset + 1];
                     routesOffset += 2;
                     string newroute = null;
 
-                    if (type == IpRouteInet4 && rwpl < 33) // Inet4
+                    if (type == IpRouteInet4 && prefixLength < 33) // Inet4
                     {
-                        if (routesOffset + 4 > offset)
+                        if (routesOffset + 4 > routesEnd)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {routesOffset}/{offset}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {routesOffset}/{routesEnd}"));
                             break;
                         }
 
                         byte[] addr = new byte[4];
                         Array.Copy(routesTable, routesOffset, addr, 0, 4);
-                        if (Ip4 != null && rwpl > 0 && IsIP4Routeable(addr))
+                        if (Ip4 != null && prefixLength > 0 && IsIP4Routeable(addr))
                         {
-                            newroute = new IPAddress(addr).ToString() + "/" + rwpl.ToString();
+                            newroute = new IPAddress(addr).ToString() + "/" + prefixLength.ToString();
                         }
                         routesOffset += 4;
                     }
-                    else if (type == IpRouteInet6 && rwpl < 129) // Inet6
+                    else if (type == IpRouteInet6 && prefixLength < 129) // Inet6
                     {
-                        if (routesOffset + 16 > offset)
+                        if (routesOffset + 16 > routesEnd)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {routesOffset}/{offset}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {routesOffset}/{routesEnd}"));
                             break;
                         }
 
                         byte[] addr = new byte[16];
                         Array.Copy(routesTable, routesOffset, addr, 0, 16);
-                        if (Ip6 != null && rwpl > 0 && IsIP6Routeable(addr))
+                        if (Ip6 != null && prefixLength > 0 && IsIP6Routeable(addr))
                         {
-                            newroute = new IPAddress(addr).ToString() + "/" + rwpl.ToString();
+                            newroute = new IPAddress(addr).ToString() + "/" + prefixLength.ToString();
                         }
                         routesOffset += 16;
                     }
@@ -564,8 +564,7 @@ public class VpnProxySite
                         _currentVpnGateway.AppsUnhealthy = GetUInt32(packet, 9);
                         _currentVpnGateway.AppsHealthTime = DateTime.Now;
                         Log.Info(_debugName.CreateCallerLog($"[{_currentVpnGateway.Id}] Got AppHealth {_currentVpnGateway.AppsUnhealthy}/{_currentVpnGateway.AppsTotal}"));
-                        var ok = CheckAppHealth();
-                        if (!ok)
+                        if (!CheckAppHealth())
                         {
                             _vpnDevice.ReconnectSite(this);
                         }
@@ -596,8 +595,8 @@ public class VpnProxySite
 
         foreach (var gw in Gateways)
         {
-            var dead = now.Subtract(gw.DeadAt).TotalSeconds > 120;
-            if (dead && gw.AppsUnhealthy < _currentVpnGateway.AppsUnhealthy)
+            var alive = now.Subtract(gw.DeadAt).TotalSeconds > 120;
+            if (alive && gw.AppsUnhealthy < _currentVpnGateway.AppsUnhealthy)
             {
                 Log.Warn(_debugName.CreateCallerLog("Unhealthy gateway detected"));
                 return false;
@@ -608,8 +607,7 @@ public class VpnProxySite
 
     private uint GetUInt32(byte[] x, int pos)
     {
-        var ret = ((uint)x[pos] << 24) | ((uint)x[pos+1] << 16) | ((uint)x[pos+2] << 8) | (x[pos+3]);
-        return ret;
+        return ((uint)x[pos] << 24) | ((uint)x[pos+1] << 16) | ((uint)x[pos+2] << 8) | (x[pos+3]);
     }
 
     private void UpdateDynamicRoutes(List<string> routes, bool excluded)
@@ -682,7 +680,7 @@ public class VpnProxySite
             if (ret > 0)
             {
                 msgLen = ret;
-                outm[CTRL_MSG_HDR_SIZE] = (byte)ZlibCompression;
+                outm[CTRL_MSG_HDR_SIZE] = ZlibCompression;
             }
         }
         msgLen += CTRL_COMPRESSION_HDR_SIZE;
@@ -703,33 +701,33 @@ public class VpnProxySite
             // Do not include the compression byte
             msgLen--;
 
-            var m2 = new byte[MAX_PACKET_SIZE];
+            var fragment = new byte[MAX_PACKET_SIZE];
             while (pos < msgLen)
             {
                 var rest = msgLen - pos;
 
-                m2[0] = VpnTypeCtrl;
-                m2[1] = VpnSubTypeFragment;
+                fragment[0] = VpnTypeCtrl;
+                fragment[1] = VpnSubTypeFragment;
 
                 if (rest > MAX_FRAGMENT_DATA_LEN)
                 {
                     rest = MAX_FRAGMENT_DATA_LEN;
                 }
-                m2[2] = (byte)((rest + CTRL_FRAGMENT_HDR_SIZE) / 256);
-                m2[3] = (byte)((rest + CTRL_FRAGMENT_HDR_SIZE) % 256);
+                fragment[2] = (byte)((rest + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                fragment[3] = (byte)((rest + CTRL_FRAGMENT_HDR_SIZE) % 256);
 
-                m2[4] = VpnSubTypeJsonRpc;
-                m2[5] = outm[CTRL_MSG_HDR_SIZE];
+                fragment[4] = VpnSubTypeJsonRpc;
+                fragment[5] = outm[CTRL_MSG_HDR_SIZE];
 
                 var leftLength = msgLen - pos - rest;
-                m2[6] = (byte)((leftLength >> 24) & 0xFF);
-                m2[7] = (byte)((leftLength >> 16) & 0xFF);
-                m2[8] = (byte)((leftLength >> 8) & 0xFF);
-                m2[9] = (byte)(leftLength & 0xFF);
+                fragment[6] = (byte)((leftLength >> 24) & 0xFF);
+                fragment[7] = (byte)((leftLength >> 16) & 0xFF);
+                fragment[8] = (byte)((leftLength >> 8) & 0xFF);
+                fragment[9] = (byte)(leftLength & 0xFF);
 
-                Array.Copy(outm, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + pos, m2, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, rest);
-                var n1 = SslWrapper.shim_write(_tunnel, m2, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + rest, 0);
-                if (n1 != CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + rest)
+                Array.Copy(outm, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + pos, fragment, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, rest);
+                var written = SslWrapper.shim_write(_tunnel, fragment, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + rest, 0);
+                if (written != CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + rest)
                 {
                     ok = false;
                     break;
