@@ -106,7 +106,7 @@ namespace Shared.Client.Logic.Provider
         {
             try
             {
-                Log.Info($"Checking next CA certificate."); 
+                Log.Info("Checking next CA certificate."); 
                 var nextCaCertificate = fetcher.GetNextCaCertificate();
                 Log.Info("Received a next CA certificate. Storing it.");
 
@@ -149,7 +149,7 @@ namespace Shared.Client.Logic.Provider
             ISecureStorage storage,
             string storageName)
         {
-            var uniqueUserIdentifer = TokenProvider.ClaimsToken.Info.DistinguishedName;
+            var uniqueUserIdentifier = TokenProvider.ClaimsToken.Info.DistinguishedName;
 
             var storedVpnCertificate = storage.FetchClientCertificate(storageName);
 
@@ -158,21 +158,21 @@ namespace Shared.Client.Logic.Provider
             if (!string.IsNullOrEmpty(storedVpnCertificate) && CertificationForceUpdate != CertificationForceUpdate.VpnCert)
             {
                 VpnCertificate = storedVpnCertificate;
-                Log.Info($"VPN certificate found in secure storage for '{uniqueUserIdentifer}'.");
+                Log.Info($"VPN certificate found in secure storage for '{uniqueUserIdentifier}'.");
                 return true;
             }
 
             // This checks the in-memory certificate, not the stored one, to pick the message.
             Log.Info(VpnCertificate == null
-                ? $"No VPN certificate found in secure storage for '{uniqueUserIdentifer}'. Generating a new key pair."
-                : $"VPN certificate needs to be updated for '{uniqueUserIdentifer}'. Generating a new key pair.");
+                ? $"No VPN certificate found in secure storage for '{uniqueUserIdentifier}'. Generating a new key pair."
+                : $"VPN certificate needs to be updated for '{uniqueUserIdentifier}'. Generating a new key pair.");
                 
             var rsaKeyPair = SslProvider.GenerateKeyPair();
             
             Log.Info("A new key pair for VPN certificate was generated. Asking controller to create a certificate out of it.");
-            if (!SignVpnCertificate(rsaKeyPair.PublicKey, out var vpnCertificate, fetcher))
+            if (!SignVpnCertificate(rsaKeyPair.PublicKey, out var signedCertificate, fetcher))
             {
-                Log.Error($"VPN certificate signing for '{uniqueUserIdentifer}' has failed.");
+                Log.Error($"VPN certificate signing for '{uniqueUserIdentifier}' has failed.");
                 // On signing failure the property goes back to the stored value, which may be
                 // null. Listeners are still notified and the forced-update flag stays set, so the
                 // next call tries signing again.
@@ -180,17 +180,17 @@ namespace Shared.Client.Logic.Provider
                 return false;
             }
             
-            Log.Info($"New VPN certificate for '{uniqueUserIdentifer}' is retrieved from controller."); 
-            Log.Debug(vpnCertificate);
+            Log.Info($"New VPN certificate for '{uniqueUserIdentifier}' is retrieved from controller."); 
+            Log.Debug(signedCertificate);
             // The forced update is cleared only after the controller has returned a signed
             // certificate.
             CertificationForceUpdate = CertificationForceUpdate.NoUpdate;
-            Log.Info($"VPN certificate retrieved for {uniqueUserIdentifer}.");
+            Log.Info($"VPN certificate retrieved for {uniqueUserIdentifier}.");
 
             // The certificate is built from the locally generated key pair and the signed result.
             // Storage uses the instance storage, not the storage argument, which was only read
             // from.
-            VpnCertificate = SslProvider.CreateCertificate(rsaKeyPair, vpnCertificate);
+            VpnCertificate = SslProvider.CreateCertificate(rsaKeyPair, signedCertificate);
             SecureStorage.StoreClientCertificate(storageName, VpnCertificate); 
             
             return true;
@@ -199,10 +199,10 @@ namespace Shared.Client.Logic.Provider
         /// <summary>
         /// A null signing result counts as failure.
         /// </summary>
-        private static bool SignVpnCertificate(string rsaPublicKey, out string vpnCertificate, IVpnCertificateFetcher fetcher)
+        private static bool SignVpnCertificate(string rsaPublicKey, out string signedCertificate, IVpnCertificateFetcher fetcher)
         {
-            vpnCertificate = fetcher.SignVpnCertificate(rsaPublicKey);
-            return vpnCertificate != null;
+            signedCertificate = fetcher.SignVpnCertificate(rsaPublicKey);
+            return signedCertificate != null;
         }
 
 
@@ -218,8 +218,8 @@ namespace Shared.Client.Logic.Provider
                  // The user has never logged in or refreshed its session. No claims token stored to remove the certificate from the device.
                  return;           
             }
-            var path = ControllerCertificate.CreateCertificateStorageName(controllerUrl, claimsToken.Info.DistinguishedName);
-            SecureStorage.RemoveClientCertificate(path);
+            var storageName = ControllerCertificate.CreateCertificateStorageName(controllerUrl, claimsToken.Info.DistinguishedName);
+            SecureStorage.RemoveClientCertificate(storageName);
         }
     }
 }

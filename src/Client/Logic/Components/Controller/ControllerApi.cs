@@ -237,8 +237,8 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
             if (profileSettings is { ControlledByAdmin: true, Force: true })
             {
                 Log.Info("Received profile configuration with authorization failure, usually triggered by" +
-                         $" a Stop Policy: {authorizationData.ProfileSettings}");
-                await AsyncEvent.InvokeAsync(OnForceProfileSettingsAsync, authorizationData.ProfileSettings)
+                         $" a Stop Policy: {profileSettings}");
+                await AsyncEvent.InvokeAsync(OnForceProfileSettingsAsync, profileSettings)
                     .ConfigureAwait(false);
             }
         }
@@ -285,9 +285,9 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
     {
         // This relies on UpdateVpnCertificate having already checked that the claims token and its
         // distinguished name are present.
-        var username = _tokenProvider.ClaimsToken.Info.DistinguishedName;
+        var distinguishedName = _tokenProvider.ClaimsToken.Info.DistinguishedName;
         var controllerCertificateName =
-            ControllerCertificate.CreateCertificateStorageName(_coreApi.ControllerUrl, username);
+            ControllerCertificate.CreateCertificateStorageName(_coreApi.ControllerUrl, distinguishedName);
         return _certificateProvider.RetrieveVpnCertificate(this, _secureStorage, controllerCertificateName);
     }
 

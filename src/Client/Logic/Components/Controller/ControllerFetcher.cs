@@ -118,10 +118,10 @@ public class ControllerFetcher : IControllerFetcher
         return authorizationHeader;
     }
 
-    private static string CreateAuthorizationBearer(AuthTokenContract claimsTokenContract)
+    private static string CreateAuthorizationBearer(AuthTokenContract authTokenContract)
     {
-        var claimsTokenJson = JsonSerializer.SerializeToUtf8Bytes(claimsTokenContract);
-        return "Bearer " + Convert.ToBase64String(claimsTokenJson);
+        var authTokenJson = JsonSerializer.SerializeToUtf8Bytes(authTokenContract);
+        return "Bearer " + Convert.ToBase64String(authTokenJson);
     }
 
     /// <summary>
@@ -178,7 +178,7 @@ public class ControllerFetcher : IControllerFetcher
                     """),
                     false);
             }
-            catch (System.Security.Cryptography.CryptographicException exception)
+            catch (CryptographicException exception)
             {
                 // Reached only after the primary key failed. The true in the result lets the
                 // caller apply the stricter lifetime rule to tokens signed this way.
@@ -206,7 +206,7 @@ public class ControllerFetcher : IControllerFetcher
                         """),
                         true);
                 }
-                catch (System.Security.Cryptography.CryptographicException)
+                catch (CryptographicException)
                 {
                     // The message repeats the primary key's error, because the inner exception is
                     // discarded.
@@ -231,7 +231,7 @@ public class ControllerFetcher : IControllerFetcher
     private bool IsVerifiedDnsNamesJwtsContainControllerHostname(List<string> verifiedDnsNamesJwts)
     {
         var controllerHostnameHash = Crypto.ComputeSha256Hash(_hostname);
-        Debug.Log.Debug($"Validating Verified DNS Names JWTs for Controller Hostname. " +
+        Log.Debug($"Validating Verified DNS Names JWTs for Controller Hostname. " +
             $"Hostname: {_hostname}, Hash: {controllerHostnameHash}");
         foreach (var jwt in verifiedDnsNamesJwts)
         {
@@ -242,7 +242,7 @@ public class ControllerFetcher : IControllerFetcher
                 // still checked.
                 continue;
             }
-            Debug.Log.Debug($"Successfully verified Verified DNS Names JWT. " +
+            Log.Debug($"Successfully verified Verified DNS Names JWT. " +
                 $"Expiration: {verifiedDnsNamesJwt.Expiration}, " +
                 $"Names: {verifiedDnsNamesJwt.Names.ToArrayString()}, " +
                 $"Hashes: {verifiedDnsNamesJwt.Hashes.ToArrayString()}");
@@ -251,7 +251,7 @@ public class ControllerFetcher : IControllerFetcher
             // hold.
             if (verifiedDnsNamesJwt.Expiration < DateTime.UtcNow)
             {
-                Debug.Log.Warn("Verified DNS Names JWT is expired. Ignoring it.");
+                Log.Warn("Verified DNS Names JWT is expired. Ignoring it.");
                 continue;
             }
 
@@ -260,7 +260,7 @@ public class ControllerFetcher : IControllerFetcher
             if (isTestKey &&
                 (verifiedDnsNamesJwt.Expiration - DateTime.UtcNow).TotalDays > 7)
             {
-                Debug.Log.Warn("Verified DNS Names JWT is signed by test key and is valid for more than 7 days. " +
+                Log.Warn("Verified DNS Names JWT is signed by test key and is valid for more than 7 days. " +
                     "Ignoring it.");
                 continue;
             }
@@ -305,7 +305,7 @@ public class ControllerFetcher : IControllerFetcher
         {
             if (response.VerifiedDnsNamesJwts.Count == 0)
             {
-                Debug.Log.Warn("Received Device Claim Scripts but no Verified DNS Names. " +
+                Log.Warn("Received Device Claim Scripts but no Verified DNS Names. " +
                     "Scripts will be ignored.");
                 onDemandClaims = onDemandClaims
                     .Where(claim => claim.Command != "runScript")
@@ -314,7 +314,7 @@ public class ControllerFetcher : IControllerFetcher
             }
             else if (!IsVerifiedDnsNamesJwtsContainControllerHostname(response.VerifiedDnsNamesJwts))
             {
-                Debug.Log.Warn("Verified DNS Names JWTs are invalid or do not contain the Controller Hostname. " +
+                Log.Warn("Verified DNS Names JWTs are invalid or do not contain the Controller Hostname. " +
                     "Scripts will be ignored.");
                 onDemandClaims = onDemandClaims
                     .Where(claim => claim.Command != "runScript")
@@ -368,7 +368,7 @@ public class ControllerFetcher : IControllerFetcher
             // The flag is set before the retry, so a failure of the GET path does not lead back to
             // trying POST.
             _oldController = true;
-            Log.Info($"OTP initialization with POST is not supported on this controller. Will try GET.");
+            Log.Info("OTP initialization with POST is not supported on this controller. Will try GET.");
             return OldInitializeOtpSeed(claimsToken, providerId);
         }
     }
@@ -448,11 +448,11 @@ public class ControllerFetcher : IControllerFetcher
     {
         Log.Trace("[InitializeOnBoardingOtpSeed]");
         var authenticationContract = provider.CreateAuthenticationContract(deviceInfo);
-        var requestInitialization = Request<OtpInitializationResponseContract, LoginContract>(
+        var response = Request<OtpInitializationResponseContract, LoginContract>(
                 $"POST:{UriInitializeOnBoardingOtpSeed}",
                 authenticationContract,
                 null);
-            return requestInitialization.ToSeed();
+        return response.ToSeed();
     }
 
     public AuthenticationData OnBoardWithOtp(
@@ -478,7 +478,7 @@ public class ControllerFetcher : IControllerFetcher
             header = CreateAuthorizationHeader(claimsToken);
         }
 
-        return RequestAuthenticationResponse<LoginContract>(request, header, UriOnBoardingOtpAuthentication, extraTimeout);
+        return RequestAuthenticationResponse(request, header, UriOnBoardingOtpAuthentication, extraTimeout);
     }
 
     public ClaimsToken GetOtpAuthenticationClaimsToken(ClaimsToken? claimsToken,
@@ -510,12 +510,10 @@ public class ControllerFetcher : IControllerFetcher
             };
         }
 
-        var request = otpContract;
-
         // Only the claims token is returned. Any filtered on-demand claims and DNS settings in the
         // response are not passed to the caller here.
         var authenticationResponse =
-            RequestAuthenticationResponse(request, header, UriOtpAuthentication, info.Timeout);
+            RequestAuthenticationResponse(otpContract, header, UriOtpAuthentication, info.Timeout);
         return authenticationResponse.ClaimsToken;
     }
 
@@ -555,7 +553,7 @@ public class ControllerFetcher : IControllerFetcher
 
     public string? GetCaCertificate()
     {
-        Log.Debug($"Retrieve CaCertificate");
+        Log.Debug("Retrieve CaCertificate");
         // This is the only certificate request sent without an Authorization header.
         var certificateResponse = Request<CertificateContract, object>(
             $"GET:{UriCaCertificate}",
@@ -565,7 +563,7 @@ public class ControllerFetcher : IControllerFetcher
 
     public string? GetNextCaCertificate(ClaimsToken claimsToken)
     {
-        Log.Debug($"Retrieve next CaCertificate");
+        Log.Debug("Retrieve next CaCertificate");
         var header = CreateAuthorizationHeader(claimsToken);
         var certificateResponse = Request<CertificateContract, object>(
             $"GET:{UriNextCaCertificate}",
@@ -582,10 +580,9 @@ public class ControllerFetcher : IControllerFetcher
     {
         try
         {
-            var response = Request<ProviderNameObject, object>(
+            return Request<ProviderNameObject, object>(
             $"GET:{UriProviderNames}{Uri.EscapeDataString(name)}",
             null);
-            return response;
         }
         catch (HttpNotFoundException)
         {
@@ -597,10 +594,9 @@ public class ControllerFetcher : IControllerFetcher
     {
         try
         {
-            var response = Request<ProviderNameObject, object>(
+            return Request<ProviderNameObject, object>(
             $"GET:{UriProviderNamesId}{Uri.EscapeDataString(id.ToString())}",
             null);
-            return response;
         }
         catch (Exception exception) when (exception is HttpNotFoundException or System.IO.IOException)
         {
@@ -612,16 +608,16 @@ public class ControllerFetcher : IControllerFetcher
        ClaimsToken claimsToken,
        IEnumerable<string> scriptsToDownload)
     {
-        Log.Debug($"Downloading scripts");
+        Log.Debug("Downloading scripts");
         var header = CreateAuthorizationHeader(claimsToken);
         // Each name is URL-encoded and repeated as its own name parameter. For example, ["a b",
         // "c"] becomes ?name=a+b&name=c, because WebUtility.UrlEncode turns a space into '+'. An
         // empty sequence gives "?name=".
-        var certificateResponse = Request<DeviceScriptFilesContract, object>(
+        var response = Request<DeviceScriptFilesContract, object>(
             $"GET:{UriDeviceScriptsDownload}?name={string.Join("&name=", scriptsToDownload.Select(WebUtility.UrlEncode))}",
             null,
             header);
-        return certificateResponse.Data;
+        return response.Data;
     }
 
     public async Task UploadLogsAsync(
@@ -630,7 +626,7 @@ public class ControllerFetcher : IControllerFetcher
       string id,
       string controllerHostname)
     {
-        Log.Debug($"Uploading logs");
+        Log.Debug("Uploading logs");
         var authorizationHeader = CreateAuthorizationHeader(claimsToken);
         var uri = string.Format(UriUploadLogs, id, controllerHostname);
         // The upload goes straight to the fetcher and bypasses Request, so a 406 here is not

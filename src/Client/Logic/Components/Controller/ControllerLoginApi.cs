@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -472,7 +471,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// <exception cref="ErrorMessageException">API not supported, invalid certificate, bad request or login failure.</exception>
         /// <exception cref="OnBoardingOtpException">The controller is waiting for an on-boarding OTP.</exception>
         /// <exception cref="IOException">Network error.</exception>
-        private async Task LoginControllerAsync([NotNull] LoginData loginData,
+        private async Task LoginControllerAsync(LoginData loginData,
             AuthenticationDisplayMessages authenticationDisplayMessage)
         {
             Log.Info($"Authenticating for the first time. {loginData.IdentityProvider.Name}");
