@@ -114,16 +114,16 @@ public class SslSocket : ICommunication, IDisposable
             var dataString = BufferAsString(data);
             Log.Dump($"{DebugInformation()} : Send: octetCount {data.Length}, data: '{dataString}'");
         }
-        var octetsWrote = SslWrapper.shim_write(_czHandle, data, data.Length, _timeout);
+        var octetsWritten = SslWrapper.shim_write(_czHandle, data, data.Length, _timeout);
         // Clear data, since it is sensitive and no longer needed.
         Array.Clear(data, 0, data.Length);
 
         // Any short write is treated as fatal. The connection is closed before the exception is
         // thrown.
-        if (octetsWrote != data.Length)
+        if (octetsWritten != data.Length)
         {
             SslWrapper.shim_get_last_error(_czHandle, out var error);
-            LogErrorMaybe($"{DebugInformation()}: Send failed. Bytes written '{octetsWrote}' is not equal to '{data.Length}'. {error.ToLogString()}");
+            LogErrorMaybe($"{DebugInformation()}: Send failed. Bytes written '{octetsWritten}' is not equal to '{data.Length}'. {error.ToLogString()}");
             Dispose();
             throw new SslConnectException(I18NHelper.Localize("Exception.ConnectionFail"));
         }
@@ -136,14 +136,13 @@ public class SslSocket : ICommunication, IDisposable
     private static bool IsPrintableString(string str)
         => !str.Any(c => char.IsControl(c) && c != '\n' && c != '\r');
 
-    private static string BufferAsString(byte[] receivedBuffer)
+    private static string BufferAsString(byte[] buffer)
     {
-        var dataString = Encoding.UTF8.GetString(receivedBuffer, 0, receivedBuffer.Length);
+        var dataString = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
         if(IsPrintableString(dataString))
             return dataString;
 
-        var dataBaseString = Convert.ToBase64String(receivedBuffer);
-        return dataBaseString;
+        return Convert.ToBase64String(buffer);
     }
 
     public byte[] Read(int extraTimeout = 0)

@@ -106,13 +106,13 @@ public static class SslWrapper
         /// <summary>
         /// Booleans are marshalled as one byte each to match the native layout.
         /// </summary>
-        [MarshalAsAttribute(UnmanagedType.I1)] public bool tunnel;
-        [MarshalAsAttribute(UnmanagedType.I1)] public bool dtls;
-        [MarshalAsAttribute(UnmanagedType.I1)] public bool quic;
+        [MarshalAs(UnmanagedType.I1)] public bool tunnel;
+        [MarshalAs(UnmanagedType.I1)] public bool dtls;
+        [MarshalAs(UnmanagedType.I1)] public bool quic;
         /// <summary>
         /// The wrapper always sets this to false.
         /// </summary>
-        [MarshalAsAttribute(UnmanagedType.I1)] public bool no_crl;
+        [MarshalAs(UnmanagedType.I1)] public bool no_crl;
         [MarshalAs(UnmanagedType.LPStr)] public string p12;
         [MarshalAs(UnmanagedType.LPStr)] public string ca;
         [MarshalAs(UnmanagedType.LPStr)] public string realip;

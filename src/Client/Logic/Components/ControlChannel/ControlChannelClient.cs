@@ -91,7 +91,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
         public IControlChannelRequestHandler BeginUpdateTokens(ClaimsToken claimsToken,
             DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken)
         {
-            Log.Debug(_debugName.CreateCallerLog($"Begin update-tokens request."));
+            Log.Debug(_debugName.CreateCallerLog("Begin update-tokens request."));
 
             // A null token leaves the previously stored id in place, and the contract sends null
             // for that token.
@@ -117,7 +117,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
         public void BeginSendUnreachableSites(IEnumerable<string> siteNames)
         {
-            Log.Debug(_debugName.CreateCallerLog($"Begin send unreachable sites request."));
+            Log.Debug(_debugName.CreateCallerLog("Begin send unreachable sites request."));
 
             var contract = new UnreachableSitesContract {Sites = siteNames};
 
@@ -178,7 +178,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
             return e switch
             {
                 RpcException exception => ConvertFromErrorCode(
-                    (ControlChannelErrorCodes)(int)exception.RpcError.Code,
+                    (ControlChannelErrorCodes)exception.RpcError.Code,
                     exception),
                 RemoteInvocationException exception => ConvertFromErrorCode(
                     (ControlChannelErrorCodes)exception.ErrorCode,

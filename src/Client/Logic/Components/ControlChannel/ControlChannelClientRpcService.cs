@@ -12,7 +12,7 @@ using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Utility.Json;
-using RpcException = StreamJsonRpc.RemoteInvocationException;
+using StreamJsonRpc;
 
 namespace Shared.Client.Logic.Components.ControlChannel;
 
@@ -182,12 +182,12 @@ public class ControlChannelClientRpcService
         }
         catch (NotImplementedException)
         {
-            throw new RpcException("Log collection is not supported on this Client.", -33000, null);
+            throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000, null);
         }
         catch (Exception e)
         {
             Log.Error("Failed to collect logs. " + e);
-            throw new RpcException("Failed to collect logs. " + e.Message, -32000, null);
+            throw new RemoteInvocationException("Failed to collect logs. " + e.Message, -32000, null);
         }
     }
 
@@ -209,6 +209,6 @@ public class ControlChannelClientRpcService
         Log.Warn("Failed to convert control channel contract.");
 
         // -32600 is the JSON-RPC "Invalid Request" code.
-        throw new RpcException("Invalid request", -32600, null);
+        throw new RemoteInvocationException("Invalid request", -32600, null);
     }
 }

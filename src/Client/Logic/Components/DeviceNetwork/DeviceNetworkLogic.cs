@@ -25,8 +25,8 @@ public class DeviceNetworkLogic(
     private const int NetworkCheckFrequency = 30;
 
     /// <summary>
-    /// Starts inactive, so the first check waits until a network change resets the timer or a
-    /// normal restart occurs.
+    /// Starts inactive, so the first ProcessAsync checks at once; later checks run every
+    /// NetworkCheckFrequency seconds.
     /// </summary>
     private readonly RetryTimer _checkDeviceNetworkRetryTimer = new((TimePassed)NetworkCheckFrequency, RetryTimer.Behavior.Inactive);
 

@@ -132,12 +132,10 @@ namespace Shared.Client.Logic.Components.VpnDriver
 		public void SetLogLevel(LogLevel logLevel)
 		{
 			Log.Trace("setloglevel");
-			var method = "setloglevel";
-			var loglevel = logLevel.ToString();
 			// The level goes over the wire as the enum name. A driver-side RPC error yields
 			// default(int), which is 0, so such an error only reaches OnError and does not throw
 			// here.
-			int exitCode = SendRequest<int>(method, loglevel);
+			int exitCode = SendRequest<int>("setloglevel", logLevel.ToString());
 			if (exitCode != 0) {
 				throw new OperationFailedException("Couldn't set loglevel");
 			}
@@ -146,12 +144,11 @@ namespace Shared.Client.Logic.Components.VpnDriver
 		public void LogExtraInfo()
 		{
 			Log.Trace("log-extra-info");
-			var method = "log-extra-info";
 
 			try {
 				// Bounded to 1000 ms, and every failure is swallowed, so this never breaks the
 				// caller.
-				SendRequest(method, null, 1000);
+				SendRequest("log-extra-info", null, 1000);
 			} catch (Exception) {
 				Log.Warn("Failed to request logging of extra information.");
 			}
@@ -180,10 +177,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
 		private void SendRequest(string method, object? parameters, int? timeoutMilliseconds = null)
 		{
-			RemoteInvocationException? remoteInvocationException;
 			try {
 				_rpc.Request(method, parameters, timeoutMilliseconds);
-			} catch (AggregateException ae) when ((remoteInvocationException = ae.InnerException as RemoteInvocationException) != null) {
+			} catch (AggregateException ae) when (ae.InnerException is RemoteInvocationException remoteInvocationException) {
 				HandleError((VpnErrorCode)remoteInvocationException.ErrorCode, remoteInvocationException.Message);
 				throw new RpcException(new RpcError {
 					Code = remoteInvocationException.ErrorCode,
@@ -192,7 +188,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
 			} catch (Exception e) when (e is IOException or TaskCanceledException or AggregateException) {
 				// Any other transport-level failure closes the link before the status is set to
 				// Disconnected.
-				_rpc?.Close();
+				_rpc.Close();
 				HandleDisconnect();
 				throw new IOException(e.Message);
 			}
@@ -202,8 +198,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
 		{
 			try {
 				return _rpc.Request<T>(method, parameters);
-			} catch (RemoteInvocationException rrie) {
-				HandleError((VpnErrorCode)rrie.ErrorCode, rrie.Message);
+			} catch (RemoteInvocationException remoteInvocationException) {
+				HandleError((VpnErrorCode)remoteInvocationException.ErrorCode, remoteInvocationException.Message);
 				return default;
 			} catch (Exception e) when (e is IOException or TaskCanceledException or AggregateException) {
 				HandleDisconnect();

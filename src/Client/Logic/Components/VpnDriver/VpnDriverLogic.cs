@@ -51,8 +51,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
 			_debugName = vpnDriver.DriverName;
 			_vpnDriver = vpnDriver;
 			_vpnDriverReconnectRetryTimer = reconnectRetryTimer;
-			// Inactive until Process first sets it inactive again after a successful cycle;
-			// Process attempts work only when HasTimedOut reports true.
+			// Inactive, so the first Process works at once; each successful cycle sets it inactive
+			// again, so only a failed cycle waits for the timeout.
 			_vpnDriverReconnectRetryTimer.TimeoutBehavior = RetryTimer.Behavior.Inactive;
 			_siteStatusProvider = siteStatusProvider;
 			_certificateProvider = certificateProvider;
