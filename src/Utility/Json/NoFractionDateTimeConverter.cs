@@ -38,11 +38,11 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
             throw new FormatException();
         }
 
-        var buffer2 = new byte[written - 8];
+        var withoutFraction = new byte[written - 8];
         // Keeps the first 19 bytes and the zone after the fraction and drops the point and the
         // seven fraction digits, giving 2024-01-02T03:04:05Z.
-        Buffer.BlockCopy(buffer, 0, buffer2, 0, 19);
-        Buffer.BlockCopy(buffer, 27, buffer2, 19, written - 27);
-        writer.WriteStringValue(buffer2);
+        Buffer.BlockCopy(buffer, 0, withoutFraction, 0, 19);
+        Buffer.BlockCopy(buffer, 27, withoutFraction, 19, written - 27);
+        writer.WriteStringValue(withoutFraction);
     }
 }

@@ -41,7 +41,7 @@ public static class Serializer
     /// This method and the two below use the library's default options, not the camel-case
     /// settings.
     /// </summary>
-    public static object ToObjectFromType(string jsonString, System.Type type)
+    public static object ToObjectFromType(string jsonString, Type type)
         => JsonSerializer.Deserialize(jsonString, type);
 
     public static T ToTypeFromObject<T>(JsonNode container)

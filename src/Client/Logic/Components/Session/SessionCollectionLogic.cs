@@ -95,7 +95,7 @@ public class SessionCollectionLogic
     /// The earliest time a controller of the current group was found unavailable; the default when
     /// one of them was not.
     /// </summary>
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup() => Current == null
+    public DateTimeOffset GetFirstUnavailableAtInGroup() => Current == null
         ? default
         : _sessionCollection.GetGroup(Current.Profile).Min(_sessionCollection.GetUnavailableAt);
 

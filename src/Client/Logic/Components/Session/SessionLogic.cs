@@ -1,6 +1,7 @@
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;
@@ -33,6 +34,7 @@ using Shared.Client.Vpn;
 using Shared.Cryptography;
 using Shared.Debug;
 using Shared.Extensions;
+using Shared.Http;
 using Shared.Utility.Json;
 using CertificateProvider = Shared.Client.Logic.IdentityProviders.CertificateProvider;
 
@@ -512,17 +514,17 @@ public class SessionLogic : IStateLogic, ISessionLogic
         return Task.CompletedTask;
     }
 
-    private async Task AddConsumableAsync(IConsumable updateConsumable)
+    private async Task AddConsumableAsync(IConsumable consumable)
     {
         if (_userActionLifeCycleLogic == null)
         {
             // Before login completes there is no lifecycle logic, so consumables are buffered in
             // the login data and replayed in PrepareStateAsync.
-            _loginData.Consumables.Add(updateConsumable);
+            _loginData.Consumables.Add(consumable);
         }
         else
         {
-            await _userActionLifeCycleLogic.ConsumeAsync(updateConsumable);
+            await _userActionLifeCycleLogic.ConsumeAsync(consumable);
         }
     }
 
@@ -601,8 +603,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         ClientSettings = _tokenProvider.AuthorizationData.ClientSettings;
         HelpUrl = _tokenProvider.AuthorizationData.HelpUrl;
         _settingsManager.UiControllerSettings =
-            Client.App.Connection.LiveApps.Empower.Outgoing.Contracts.UiControllerSettingsContract
-                .FromControllerSettings(ClientSettings);
+            UiControllerSettingsContract.FromControllerSettings(ClientSettings);
 
         // Credential, SAML and auto-start policies are applied only in the user process, not when
         // running as a service. A Toggle of None leaves the local choice as it is.
@@ -667,7 +668,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // Failover waits until at least one minute has passed since the first profile in the group
         // became unavailable. For example, 30 seconds after that returns false and waits for a
         // later trigger.
-        var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup();
+        var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtInGroup();
         // DateTimeOffset subtraction compares instants, so mixing Now here with the UtcNow used
         // elsewhere does not skew the result.
         var minutesSinceAllProfilesFailed = (DateTimeOffset.Now - firstUnavailableAt).TotalMinutes;
@@ -728,7 +729,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
             .FindFirstLoginAction();
 
         // Code 402 on the pending login action marks an expired license.
-        return loginAction?.ErrorMessage?.Code == 402;
+        return loginAction?.ErrorMessage?.Code == ResponseCode.HTTP_PAYMENT_REQUIRED;
     }
 
     public void ClearLoginErrorMessage()

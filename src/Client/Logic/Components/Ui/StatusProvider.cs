@@ -81,7 +81,7 @@ public class StatusProvider : IActionCenterConsumer
     /// Falls back to a private empty store so callers never get null when no session or action
     /// center exists.
     /// </summary>
-    public AppShortcutStore AppShortcutStore => ActionCenter?.AppShortcutStore ?? _defaultShortcutStore!;
+    public AppShortcutStore AppShortcutStore => ActionCenter?.AppShortcutStore ?? _defaultShortcutStore;
     private readonly AppShortcutStore _defaultShortcutStore = new();
     
     public ControllerDefinedClientSettings ClientSettings => CurrentSessionLogic?.ClientSettings ?? _clientSettingsDefault;
@@ -100,10 +100,10 @@ public class StatusProvider : IActionCenterConsumer
     private readonly SessionDetailsHandler _sessionDetailsHandlerDefault = new();
 
     /// <summary>
-    /// With no current session the cast of zero yields the enum's zero member.
+    /// With no current session the status is Idle.
     /// </summary>
     public ConnectionStatus ConnectionStatus =>
-        (ConnectionStatus)(CurrentSessionLogic?.ConnectionStatus ?? 0);
+        CurrentSessionLogic?.ConnectionStatus ?? ConnectionStatus.Idle;
 
     public bool Suspended => CurrentSessionLogic?.IsSuspended ?? false;
 
@@ -111,7 +111,7 @@ public class StatusProvider : IActionCenterConsumer
     public bool HasPendingVersionUpdate => _versionUpdateLogic.HasPendingVersionUpdate();
 
     public bool IsSessionFallback() => _sessionCollectionLogic.IsFallbackSession();
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup() => _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
+    public DateTimeOffset GetFirstUnavailableAtInGroup() => _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
     
     public IReadOnlyList<string> ProfilesControlledByAdminCollectives
     {
@@ -323,7 +323,7 @@ public class StatusProvider : IActionCenterConsumer
     {
         if (Log.IsDebugEnabled)
         {
-            Log.Debug($"NotifyOnReady with '{Serializer.ToJson(readyParams, null)}'");
+            Log.Debug($"NotifyOnReady with '{Serializer.ToJson(readyParams)}'");
         }
         
         Log.Trace("Received ready");
@@ -337,7 +337,7 @@ public class StatusProvider : IActionCenterConsumer
             {
                 // Marks the portal banner as shown so it is not displayed when the user opted out
                 // of the intro message.
-                SessionDetailsHandler!.SessionDetails.PortalBannerShown = true;
+                SessionDetailsHandler.SessionDetails.PortalBannerShown = true;
             }
         }
         
@@ -452,7 +452,7 @@ public class StatusProvider : IActionCenterConsumer
         }
         SendCurrentState();
 
-        return (succeeded, errorMessage)!;
+        return (succeeded, errorMessage);
     }
     
     public async Task NotifyOnProfileConfigurationsUpdatedAsync(ProfileSettingsContract? profileSettings, ConfiguringCollectiveIdentifier? configuringCollectiveIdentifier, bool applyProfilesDirectly)

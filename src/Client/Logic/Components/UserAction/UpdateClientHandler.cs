@@ -28,14 +28,14 @@ public class UpdateClientHandler : UserActionLifeCycleHandler
     /// </summary>
     public override Task ConsumeAsync(IConsumable action, ConsumableProperties props)
     {
-        if (action is not UpdateClientConsumable before)
+        if (action is not UpdateClientConsumable update)
         {
             return Task.CompletedTask;
         }
 
-        var item = before.UpdateResult;
+        var updateResult = update.UpdateResult;
 
-        switch (item.State)
+        switch (updateResult.State)
         {
             case UpdateClientState.Downloading:
             {
@@ -56,12 +56,12 @@ public class UpdateClientHandler : UserActionLifeCycleHandler
                     Log.Debug("Update state 'complete' - create update action");
                     // The start callback is captured only from the first Complete result. Later
                     // results never replace it.
-                    _startUpdating = item.StartUpdateAction;
+                    _startUpdating = updateResult.StartUpdateAction;
                     _updateClientAction = new NewClientUpdateAction
                     {
                         IsInformed = true,
-                        UpdateLink = item.UpdateLink,
-                        IsUpgradableGnomeSoftware = item.IsUpgradableGnomeSoftware
+                        UpdateLink = updateResult.UpdateLink,
+                        IsUpgradableGnomeSoftware = updateResult.IsUpgradableGnomeSoftware
                     };
                     // The first Complete raises a new action through RequestAction. After that the
                     // existing instance is changed and pushed again through RequestNewInput.
@@ -72,9 +72,9 @@ public class UpdateClientHandler : UserActionLifeCycleHandler
                     Log.Debug("Update state 'complete'");
                     // An empty link in a later result keeps the link already shown, so it is not
                     // blanked out.
-                    if (!string.IsNullOrEmpty(item.UpdateLink))
+                    if (!string.IsNullOrEmpty(updateResult.UpdateLink))
                     {
-                        _updateClientAction.UpdateLink = item.UpdateLink;
+                        _updateClientAction.UpdateLink = updateResult.UpdateLink;
                     }
 
                     _updateClientAction.IsDownloading = false;
@@ -95,7 +95,7 @@ public class UpdateClientHandler : UserActionLifeCycleHandler
             }
                 break;
             default:
-                Log.Debug($"Unhandled update state: '{Enum.GetName(typeof(UpdateClientState), item.State)}'");
+                Log.Debug($"Unhandled update state: '{Enum.GetName(typeof(UpdateClientState), updateResult.State)}'");
                 break;
         }
 

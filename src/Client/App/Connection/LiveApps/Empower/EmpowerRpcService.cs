@@ -492,6 +492,6 @@ public class EmpowerRpcService(StatusProvider statusProvider, EmpowerIncomingCon
         if (!isWeb)
             return;
         Log.Warn("Web Client attempted an API that is not allowed.");
-        throw new RemoteInvocationException($"Not allowed", -10, (object?)null);
+        throw new RemoteInvocationException("Not allowed", -10, (object?)null);
     }
 }

@@ -86,10 +86,10 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
 
 		// With stored credentials, the typed password is ignored. If nothing is stored, the login
 		// goes ahead with an empty password rather than stopping.
-		var storedPassword = action.UseStoredCredentials ? _storage.FetchCredentials(_settingsManager.Profile)?.SecurePassword : password;
+		var loginPassword = action.UseStoredCredentials ? _storage.FetchCredentials(_settingsManager.Profile)?.SecurePassword : password;
 		// The credentials get their own clone of the password, so they stay valid after the local
 		// clone above is disposed.
-		var credentials = new Credentials(username, storedPassword?.Clone() ?? new SecureBytes(Array.Empty<byte>()));
+		var credentials = new Credentials(username, loginPassword?.Clone() ?? SecureBytes.Empty);
 		_provider.Credentials = credentials;
 		ErrorMessage? errorMessage;
 		try

@@ -8,13 +8,12 @@ public class MessageOfTheDayAction: UserAction
     public readonly string Collective;
 
     /// <summary>
-    /// Unused; the constructor passes the same literal as the id, so only one such action can exist
-    /// by id.
+    /// Every instance shares the same fixed id, so only one such action can exist by id.
     /// </summary>
     private const string FixedId = "message-of-the-day";
     
     public MessageOfTheDayAction(string collective, string message)
-        : base("message-of-the-day", message, null, null, false) => Collective = collective;
+        : base(FixedId, message, null, null, false) => Collective = collective;
 
     public override string ToString()
     {
